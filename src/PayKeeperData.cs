@@ -6,7 +6,7 @@ namespace Brarovo.Front.Api.PayKeeperSbp
     /// <summary>
     /// processed is nullable, so null stays distinct from false in stored JSON.
     /// </summary>
-    public class PayKeeperData
+    public class PayKeeperData : IStorageItem
     {
         public Guid orderId { get; set; }
         public OrderStatusEnum status { get; set; }

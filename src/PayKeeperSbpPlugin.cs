@@ -201,9 +201,9 @@ namespace Brarovo.Front.Api.PayKeeperSbp
                                 PayKeeperData d = StorageData.GetData(data.orderId);
                                 // d is used before the null check below, so a missing record
                                 // throws NullReferenceException here rather than "NOT FOUND".
-                                // Storage.Save persists the prepayment flag.
+                                // StorageData.Save persists the prepayment flag.
                                 d.prepayment = true;
-                                Storage.Save();
+                                StorageData.Save();
                                 if (d == null) throw new Exception("NOT FOUND");
                                 return d.response?.qr_link;
                             }
@@ -326,7 +326,7 @@ QR-код на оплату не будет сгенерирован", PluginNam
                     );
                 }
                 // Only courier and car delivery are handled unless handleAllOrdersTypes is set.
-                if (Settings.Default.handleAllOrdersTypes || order.OrderType.OrderServiceType == OrderServiceTypes.DeliverByCourier || order.OrderType.OrderServiceType == OrderServiceTypes.DeliveryCar)
+                if (Settings.Default.handleAllOrdersTypes || order.OrderType.OrderServiceType == OrderServiceTypes.DeliveryByCourier || order.OrderType.OrderServiceType == OrderServiceTypes.DeliveryCar)
                 {
                     try
                     {
@@ -737,7 +737,7 @@ QR-код на оплату не будет сгенерирован", PluginNam
                         } else
                         {
                             d.status = OrderStatusEnum.CANCELED;
-                            Storage.Save();
+                            StorageData.Save();
                             PluginContext.Log.Info("Cancel prev qr");
                         }
                     }

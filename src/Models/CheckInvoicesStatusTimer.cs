@@ -194,7 +194,7 @@ namespace Brarovo.Front.Api.PayKeeperSbp.Models
                                                     throw new Exception(exc.Message);
                                                 }
                                                 PluginContext.Log.Error($"Can not delete payment {payment.Sum} ({payment.Type.Name})\n{exc}");
-                                                PluginContext.Operations.AddErrorMessage($"В заказе №{currentOrder.Number} содержится проведенная оплата", Constants.PluginName);
+                                                PluginContext.Operations.AddErrorMessage($"В заказе №{currentOrder.Number} содержится проведенная оплата", PayKeeperSbpPlugin.PluginName);
                                             }
                                         }
                                         if (currentOrder is IDeliveryOrder)
@@ -253,7 +253,7 @@ namespace Brarovo.Front.Api.PayKeeperSbp.Models
                                         // tracking stops.
                                         if (deliveryOrder.DeliveryStatus < Data.Brd.DeliveryStatus.OnWay)
                                         {
-                                            PluginContext.Operations.AddWarningMessage($"Не могу перевести заказ №{currentOrder.Number} в статус \"Доставлен\"\nПереведите заказ в статус \"Отправлен\"", Constants.PluginName);
+                                            PluginContext.Operations.AddWarningMessage($"Не могу перевести заказ №{currentOrder.Number} в статус \"Доставлен\"\nПереведите заказ в статус \"Отправлен\"", PayKeeperSbpPlugin.PluginName);
                                         }
                                         else if (deliveryOrder.DeliveryStatus == Data.Brd.DeliveryStatus.OnWay)
                                         {
@@ -265,7 +265,7 @@ namespace Brarovo.Front.Api.PayKeeperSbp.Models
                                         }
                                         else if (deliveryOrder.DeliveryStatus > Data.Brd.DeliveryStatus.Delivered)
                                         {
-                                            PluginContext.Operations.AddWarningMessage($"Не могу перевести заказ №{currentOrder.Number} в статус \"Доставлен\".\nЗаказ закрыт или отменен", Constants.PluginName);
+                                            PluginContext.Operations.AddWarningMessage($"Не могу перевести заказ №{currentOrder.Number} в статус \"Доставлен\".\nЗаказ закрыт или отменен", PayKeeperSbpPlugin.PluginName);
                                             PluginContext.Log.Info($"Deleting order #{orderNumber} external data. Order status = {deliveryOrder.DeliveryStatus}");
                                             OrderExternalDataHelper.DeleteOrderInfo(orderGuid);
                                         }
@@ -297,7 +297,7 @@ namespace Brarovo.Front.Api.PayKeeperSbp.Models
                                                 }
                                                 else
                                                 {
-                                                    PluginContext.Operations.AddNotificationMessage($"Поступила оплата в заказ #{currentOrder.Number}", Constants.PluginName);
+                                                    PluginContext.Operations.AddNotificationMessage($"Поступила оплата в заказ #{currentOrder.Number}", PayKeeperSbpPlugin.PluginName);
                                                     PluginContext.Log.Info($"Order {currentOrder.Number} payment saved");
                                                 }                                                
                                             }
@@ -373,7 +373,7 @@ namespace Brarovo.Front.Api.PayKeeperSbp.Models
                                     // characters, or Substring throws.
                                     if (order.InvoiceNumber.ToString().Substring(0, 6).Contains(DateTime.Now.ToString("ddMMyy")))
                                     {
-                                        PluginContext.Operations.AddErrorMessage($"Счет на оплату заказа {order.OrderNumber} был отменен в PayKeeper. Отмените оплату и сформируйте QR-код заново.", Constants.PluginName);
+                                        PluginContext.Operations.AddErrorMessage($"Счет на оплату заказа {order.OrderNumber} был отменен в PayKeeper. Отмените оплату и сформируйте QR-код заново.", PayKeeperSbpPlugin.PluginName);
                                     }
                                     OrderExternalDataHelper.DeleteOrderInfo(orderGuid);
                                     break;
@@ -389,7 +389,7 @@ namespace Brarovo.Front.Api.PayKeeperSbp.Models
                                         PluginContext.Log.Info($"Deleting order #{order.OrderNumber} external data.");
                                         if (order.InvoiceNumber.ToString().Substring(0, 6).Contains(DateTime.Now.ToString("ddMMyy")))
                                         {
-                                            PluginContext.Operations.AddErrorMessage($"Счет на оплату заказа {order.OrderNumber} не найден в PayKeeper. Отмените оплату и сформируйте QR-код заново.", Constants.PluginName);
+                                            PluginContext.Operations.AddErrorMessage($"Счет на оплату заказа {order.OrderNumber} не найден в PayKeeper. Отмените оплату и сформируйте QR-код заново.", PayKeeperSbpPlugin.PluginName);
                                         }
                                         OrderExternalDataHelper.DeleteOrderInfo(orderGuid);
                                         break;
@@ -403,7 +403,7 @@ namespace Brarovo.Front.Api.PayKeeperSbp.Models
                             // and action stays empty.
                             if (excp.Message.Contains("UserPersonalSessionNotOpened"))
                             {
-                                PluginContext.Operations.AddErrorMessage("Необходимо открыть личную смену у пользователя с пинкодом " + Settings.Default.iikoUserPin, Constants.PluginName);
+                                PluginContext.Operations.AddErrorMessage("Необходимо открыть личную смену у пользователя с пинкодом " + Settings.Default.iikoUserPin, PayKeeperSbpPlugin.PluginName);
                                 return;
                             }
                         }
@@ -415,12 +415,12 @@ namespace Brarovo.Front.Api.PayKeeperSbp.Models
                             if (action.Contains("Can deliver only if delivery is OnWay"))
                             {
                                 PluginContext.Log.Warn($"Cannot deliver order {orderNumber}: {exc.Message}");
-                                PluginContext.Operations.AddErrorMessage($"Не могу добавить внешний платеж PayKeeper, необходимо сменить статус заказа {orderNumber} на \"Отправлен\"", Constants.PluginName);
+                                PluginContext.Operations.AddErrorMessage($"Не могу добавить внешний платеж PayKeeper, необходимо сменить статус заказа {orderNumber} на \"Отправлен\"", PayKeeperSbpPlugin.PluginName);
                             }
                             else if (action.Contains("personal shift") || action.Contains("личная смена"))
                             {
                                 PluginContext.Log.Warn($"Personal shift required for order {orderNumber}: {exc.Message}");
-                                PluginContext.Operations.AddErrorMessage("Необходимо открыть личную смену у пользователя с пинкодом " + Settings.Default.iikoUserPin, Constants.PluginName);
+                                PluginContext.Operations.AddErrorMessage("Необходимо открыть личную смену у пользователя с пинкодом " + Settings.Default.iikoUserPin, PayKeeperSbpPlugin.PluginName);
                                 return;
                             }
                             else if (action.Contains("One or more objects used in edit session are already in use"))
@@ -428,12 +428,12 @@ namespace Brarovo.Front.Api.PayKeeperSbp.Models
                                 // This message sets action, which makes the do-while run the same
                                 // invoice again.
                                 PluginContext.Log.Warn($"Order {orderNumber} is being edited, will retry: {exc.Message}");
-                                PluginContext.Operations.AddErrorMessage($"Не могу добавить внешний платеж PayKeeper, необходимо выйти из заказа {orderNumber}", Constants.PluginName);
+                                PluginContext.Operations.AddErrorMessage($"Не могу добавить внешний платеж PayKeeper, необходимо выйти из заказа {orderNumber}", PayKeeperSbpPlugin.PluginName);
                             }
                             else
                             {
                                 PluginContext.Log.Error($"{exc}");
-                                PluginContext.Operations.AddErrorMessage(action ?? "", Constants.PluginName);
+                                PluginContext.Operations.AddErrorMessage(action ?? "", PayKeeperSbpPlugin.PluginName);
                             }
                         }
                     }

@@ -15,7 +15,7 @@ namespace Brarovo.Front.Api.PayKeeperSbp.Models.PayKeeper
     /// <summary>
     /// Класс предоставляет простой интерфейс для выполнения стандартных действий с PayKeeper API
     /// </summary>
-    public class PayKeeperApiClient
+    public partial class PayKeeperApiClient
     {
         private readonly bool _transferCart;
         private readonly PayKeeperApiService _PayKeeperService;
@@ -603,7 +603,7 @@ namespace Brarovo.Front.Api.PayKeeperSbp.Models.PayKeeper
         
         private async Task<Invoices> GetInvoiceStatus(long invoiceId)
         {
-            var response = await _PayKeeperService.GetInvoiceStatusAsync(invoiceId);
+            var response = await _PayKeeperService.InfoInvoiceById(invoiceId);
 
             // A missing "id" is reported as NullReferenceException. Callers that read Result
             // receive it inside an AggregateException.
@@ -617,13 +617,47 @@ namespace Brarovo.Front.Api.PayKeeperSbp.Models.PayKeeper
 
         private async Task<Payments> GetPaymentStatus(long paymentId)
         {
-            var response = await _PayKeeperService.GetPaymentStatusAsync(paymentId);
+            var response = await _PayKeeperService.InfoPaymentsById(paymentId);
             if (response.Type != JTokenType.Object || !((JObject)response).ContainsKey("id"))
             {
                 throw new NullReferenceException($"Try get Payment status error: {response}");
             }
 
             return JsonConvert.DeserializeObject<Payments>(response.ToString());
+        }
+
+        /// <summary>
+        /// Статус платежа: null с текстом ошибки, если ответ не объект с "id"
+        /// </summary>
+        public PaymentStateResponse GetPaymentStatus(long paymentId, out string error)
+        {
+            var response = _PayKeeperService.InfoPaymentsById(paymentId).GetAwaiter().GetResult();
+            if (response.Type == JTokenType.Object && ((JObject)response).ContainsKey("id"))
+            {
+                error = null;
+                return JsonConvert.DeserializeObject<PaymentStateResponse>(response.ToString());
+            }
+
+            error = $"Try get Payment status error: {response}";
+            PluginContext.Log.Error(error);
+            return null;
+        }
+
+        /// <summary>
+        /// Статус счёта: null с текстом ошибки, если ответ не объект с "id"
+        /// </summary>
+        public InvoiceStateResponse GetInvoiceStatus(long invoiceId, out string error)
+        {
+            var response = _PayKeeperService.InfoInvoiceById(invoiceId).GetAwaiter().GetResult();
+            if (response.Type == JTokenType.Object && ((JObject)response).ContainsKey("id"))
+            {
+                error = null;
+                return JsonConvert.DeserializeObject<InvoiceStateResponse>(response.ToString());
+            }
+
+            error = $"Try get Invoice status error: {response}";
+            PluginContext.Log.Error(error);
+            return null;
         }
 
         public async Task<JObject> RefundPaykeeperAsync(long paymentNumber, decimal orderResultSum, decimal amount, string refundCart)
@@ -638,7 +672,7 @@ namespace Brarovo.Front.Api.PayKeeperSbp.Models.PayKeeper
                 { "sum", orderResultSum }
             };
 
-            var response = await _PayKeeperService.RefundPaymentAsync(paymentNumber, requestObj);
+            var response = await _PayKeeperService.ReversePaymentAsync(requestObj);
             // A response that is not a JSON object comes back as null.
             return response as JObject;
         }

@@ -31,7 +31,7 @@ namespace Brarovo.Front.Api.PayKeeperSbp.Models.Transport.DTOs
         {
             webClient = new HttpClient()
             {
-                BaseAddress = new Uri("https://api-ru.iiko.services")
+                BaseAddress = new Uri(Settings.Default.transportApiUrl)
             };
             GetToken();
         }

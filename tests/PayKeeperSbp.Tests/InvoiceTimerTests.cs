@@ -1,0 +1,135 @@
+using System;
+using System.Linq;
+using System.Reflection;
+using Brarovo.Front.Api.Data.Brd;
+using Brarovo.Front.Api.Data.Orders;
+using Brarovo.Front.Api.Data.Payments;
+using Brarovo.Front.Api.PayKeeperSbp;
+using Brarovo.Front.Api.PayKeeperSbp.Models;
+using Brarovo.Front.Api.PayKeeperSbp.Models.Transport.DTOs;
+using Brarovo.Front.Api.PayKeeperSbp.Properties;
+using HttpStandIns;
+using Xunit;
+
+namespace PayKeeperSbp.Tests
+{
+    public class InvoiceTimerTests : HostTest
+    {
+        private const string ApiLogin = "cloud-login";
+        private readonly DeliveryCloudStandIn _cloud;
+
+        /// <summary>Starts the invoice check as the plug-in's start does on the main terminal.</summary>
+        public InvoiceTimerTests()
+        {
+            StartGateway();
+            _cloud = Serve(new DeliveryCloudStandIn(new[] { ApiLogin }));
+            Settings.Default.transportApiUrl = _cloud.Url;
+            Settings.Default.transportApiKey = ApiLogin;
+            Settings.Default.closeDeliveryOrder = true;
+            Settings.Default.requestsTimeOut = 1;
+            PayKeeperSbpPlugin.PayKeeperPaymentType = Host.GetActivePaymentTypes("PayKeeperSbp").First();
+            CheckInvoicesStatusTimer.StartTimer();
+        }
+
+        /// <summary>The plug-in never stops the check; a test must, so the next test starts alone.</summary>
+        public override void Dispose()
+        {
+            ((System.Timers.Timer)typeof(CheckInvoicesStatusTimer).GetField("_timer", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)).Stop();
+            base.Dispose();
+        }
+
+        private string ExternalData(Order order) => Host.TryGetOrderExternalDataByKey(order, "PayKeeperSbp");
+
+        [Fact]
+        public void PaidTableOrderIsPaidAndClosedWithPaidOrder()
+        {
+            Settings.Default.paidOrder = true;
+            var order = TableOrder(500m);
+            Open(Bill(order, 500m).QrLink);
+
+            WaitFor(() => order.Status == OrderStatus.Closed);
+
+            var payment = order.Payments.Single();
+            Assert.Equal((500m, PayKeeperType.Id), (payment.Sum, payment.Type.Id));
+            WaitFor(() => ExternalData(order) == null);
+            Assert.Null(StorageData.GetData(order.Id));
+        }
+
+        [Fact]
+        public void PaidTableOrderGetsItsPaymentAndANotificationWithoutPaidOrder()
+        {
+            var order = TableOrder(500m);
+            Open(Bill(order, 500m).QrLink);
+
+            WaitFor(() => Host.NotificationMessages.Contains($"Поступила оплата в заказ #{order.Number}"));
+
+            Assert.Equal(500m, order.Payments.Single().Sum);
+            Assert.Equal(OrderStatus.New, order.Status);
+            WaitFor(() => ExternalData(order) == null);
+        }
+
+        [Fact]
+        public void PaidDeliveryOnTheWayIsDeliveredAndClosedInTheCloud()
+        {
+            var order = CourierOrder(450m, DeliveryStatus.OnWay);
+            Open(Bill(order, 450m).QrLink);
+
+            WaitFor(() => _cloud.ClosedDeliveries.Contains(order.DeliveryId));
+
+            var payment = order.Payments.Single();
+            Assert.Equal((450m, true), (payment.Sum, payment.IsPreliminary));
+            Assert.Equal(DeliveryStatus.Delivered, order.DeliveryStatus);
+            Assert.NotNull(order.ActualDeliverTime);
+        }
+
+        [Fact]
+        public void PaidDeliveryNotYetOnTheWayIsWarnedAboutAndStaysTracked()
+        {
+            var order = CourierOrder(450m, DeliveryStatus.Waiting);
+            Open(Bill(order, 450m).QrLink);
+
+            WaitFor(() => Host.Warnings.Any(w => w.StartsWith($"Не могу перевести заказ №{order.Number} в статус \"Доставлен\"\nПереведите")));
+
+            Assert.True(order.Payments.Single().IsPreliminary);
+            Assert.Equal(DeliveryStatus.Waiting, order.DeliveryStatus);
+            Assert.NotNull(ExternalData(order));
+        }
+
+        [Fact]
+        public void ExistingPayKeeperPaymentIsRaisedByTheInvoiceAmount()
+        {
+            var order = TableOrder(800m);
+            order.Payments.Add(new PaymentItem { Type = PayKeeperType, Sum = 300m });
+            Open(Bill(order, 500m).QrLink);
+
+            WaitFor(() => Host.NotificationMessages.Contains($"Поступила оплата в заказ #{order.Number}"));
+
+            Assert.Equal(800m, order.Payments.Single().Sum);
+        }
+
+        [Fact]
+        public void ExpiredInvoiceIsReportedAndNoLongerTracked()
+        {
+            var order = TableOrder(300m);
+            Bill(order, 300m, DateTime.Now.AddMinutes(-1));
+
+            WaitFor(() => Host.Errors.Contains($"Счет на оплату заказа {order.Number} был отменен в PayKeeper. Отмените оплату и сформируйте QR-код заново."));
+
+            WaitFor(() => ExternalData(order) == null);
+            Assert.Empty(order.Payments);
+        }
+
+        [Fact]
+        public void CloudRefusesAnUnknownApiLogin()
+        {
+            using (var cloud = new DeliveryCloudStandIn(new[] { "another-login" }))
+            {
+                Settings.Default.transportApiUrl = cloud.Url;
+
+                var error = Assert.Throws<AggregateException>(() => new TransportApiClient());
+
+                Assert.Equal($"Login {ApiLogin} is not authorized.", error.InnerException.Message);
+            }
+        }
+    }
+}
