@@ -207,8 +207,7 @@ namespace Brarovo.Front.Api.Attributes
     [AttributeUsage(AttributeTargets.Class)]
     public sealed class PluginLicenseModuleIdAttribute : Attribute
     {
-        public PluginLicenseModuleIdAttribute(int moduleId) { ModuleId = moduleId; }
-        public int ModuleId { get; }
+        public PluginLicenseModuleIdAttribute(int moduleId) { }
     }
 }
 
@@ -216,8 +215,7 @@ namespace Brarovo.Front.Api.Exceptions
 {
     public class PaymentActionFailedException : Exception
     {
-        public PaymentActionFailedException(string message, bool canRetry = false) : base(message) { CanRetry = canRetry; }
-        public bool CanRetry { get; }
+        public PaymentActionFailedException(string message, bool canRetry = false) : base(message) { }
     }
 
     public class PaymentActionCancelledException : Exception

@@ -9,7 +9,6 @@ using Brarovo.Front.Api.Data.Cheques;
 using Brarovo.Front.Api.Data.Common;
 using Brarovo.Front.Api.Data.Organization;
 using Brarovo.Front.Api.Data.Payments;
-using Brarovo.Front.Api.Data.Print;
 using Brarovo.Front.Api.Editors.Stubs;
 
 namespace Brarovo.Front.Api.Data.Brd
@@ -53,8 +52,6 @@ namespace Brarovo.Front.Api.Data.Security
 {
     public interface IUser
     {
-        Guid Id { get; }
-        string Name { get; }
     }
 
     public interface ICredentials
@@ -63,7 +60,6 @@ namespace Brarovo.Front.Api.Data.Security
 
     public sealed class User : IUser
     {
-        public Guid Id { get; set; } = Guid.NewGuid();
         public string Name { get; set; }
         public string Pin { get; set; }
     }
@@ -88,7 +84,6 @@ namespace Brarovo.Front.Api.Data.Organization
     public interface ITerminal
     {
         Guid Id { get; }
-        string Name { get; }
     }
 
     public interface ITerminalSettings
@@ -109,7 +104,6 @@ namespace Brarovo.Front.Api.Data.Organization
 
     public interface IPointOfSale
     {
-        Guid Id { get; }
     }
 
     public sealed class Terminal : ITerminal, ITerminalSettings
@@ -215,14 +209,12 @@ namespace Brarovo.Front.Api.Data.Orders
 
     public interface IOrderType
     {
-        Guid Id { get; }
         string Name { get; }
         OrderServiceTypes OrderServiceType { get; }
     }
 
     public interface IOrderItem
     {
-        Guid Id { get; }
         bool Deleted { get; }
     }
 
@@ -259,8 +251,6 @@ namespace Brarovo.Front.Api.Data.Orders
 
     public interface IGuest
     {
-        Guid Id { get; }
-        string Name { get; }
     }
 
     public interface IContact
@@ -270,7 +260,6 @@ namespace Brarovo.Front.Api.Data.Orders
 
     public interface IClient
     {
-        Guid Id { get; }
         string Name { get; }
         string Surname { get; }
         IReadOnlyList<IContact> Emails { get; }
@@ -316,7 +305,6 @@ namespace Brarovo.Front.Api.Data.Orders
 
     public sealed class OrderType : IOrderType
     {
-        public Guid Id { get; set; } = Guid.NewGuid();
         public string Name { get; set; }
         public OrderServiceTypes OrderServiceType { get; set; }
     }
@@ -332,7 +320,6 @@ namespace Brarovo.Front.Api.Data.Orders
 
     public sealed class ProductItem : ModifierItem, IOrderProductItem
     {
-        public Guid Id { get; set; } = Guid.NewGuid();
         public bool Deleted { get; set; }
         public List<ModifierItem> AssignedModifiers { get; } = new List<ModifierItem>();
         IReadOnlyList<IOrderModifierItem> IOrderProductItem.AssignedModifiers => AssignedModifiers;
@@ -350,7 +337,6 @@ namespace Brarovo.Front.Api.Data.Orders
 
     public sealed class CompoundItem : IOrderCompoundItem
     {
-        public Guid Id { get; set; } = Guid.NewGuid();
         public bool Deleted { get; set; }
         public decimal Amount { get; set; } = 1;
         public IOrderCompoundItemComponent PrimaryComponent { get; set; }
@@ -361,8 +347,6 @@ namespace Brarovo.Front.Api.Data.Orders
 
     public sealed class Guest : IGuest
     {
-        public Guid Id { get; set; } = Guid.NewGuid();
-        public string Name { get; set; }
     }
 
     public sealed class Contact : IContact
@@ -462,13 +446,11 @@ namespace Brarovo.Front.Api.Data.Print
 {
     public interface IPrinterRef
     {
-        Guid Id { get; }
     }
 
     /// <summary>A printer that records what it prints.</summary>
     public sealed class Printer : IPrinterRef, IReceiptPrinter
     {
-        public Guid Id { get; set; } = Guid.NewGuid();
         public ConcurrentQueue<XElement> Printed { get; } = new ConcurrentQueue<XElement>();
         public void Print(ReceiptSlip slip) => Print(slip.Doc);
         public void Print(XElement document) => Printed.Enqueue(document);

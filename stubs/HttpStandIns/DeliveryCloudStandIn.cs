@@ -34,7 +34,7 @@ namespace HttpStandIns
                     return (401, new { errorDescription = $"Login {login} is not authorized." });
                 var token = Guid.NewGuid().ToString("N");
                 _tokens[token] = DateTime.UtcNow + TokenLifetime;
-                return (200, new { correlationId = Guid.NewGuid(), token });
+                return (200, new { token });
             }
 
             var bearer = (request.Headers["Authorization"] ?? "").Split(' ').Last();

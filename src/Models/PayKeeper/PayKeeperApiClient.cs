@@ -630,32 +630,23 @@ namespace Brarovo.Front.Api.PayKeeperSbp.Models.PayKeeper
         /// Статус платежа: null с текстом ошибки, если ответ не объект с "id"
         /// </summary>
         public PaymentStateResponse GetPaymentStatus(long paymentId, out string error)
-        {
-            var response = _PayKeeperService.InfoPaymentsById(paymentId).GetAwaiter().GetResult();
-            if (response.Type == JTokenType.Object && ((JObject)response).ContainsKey("id"))
-            {
-                error = null;
-                return JsonConvert.DeserializeObject<PaymentStateResponse>(response.ToString());
-            }
-
-            error = $"Try get Payment status error: {response}";
-            PluginContext.Log.Error(error);
-            return null;
-        }
+            => ReadState<PaymentStateResponse>(_PayKeeperService.InfoPaymentsById(paymentId).GetAwaiter().GetResult(), "Payment", out error);
 
         /// <summary>
         /// Статус счёта: null с текстом ошибки, если ответ не объект с "id"
         /// </summary>
         public InvoiceStateResponse GetInvoiceStatus(long invoiceId, out string error)
+            => ReadState<InvoiceStateResponse>(_PayKeeperService.InfoInvoiceById(invoiceId).GetAwaiter().GetResult(), "Invoice", out error);
+
+        private static T ReadState<T>(JToken response, string what, out string error) where T : class
         {
-            var response = _PayKeeperService.InfoInvoiceById(invoiceId).GetAwaiter().GetResult();
             if (response.Type == JTokenType.Object && ((JObject)response).ContainsKey("id"))
             {
                 error = null;
-                return JsonConvert.DeserializeObject<InvoiceStateResponse>(response.ToString());
+                return JsonConvert.DeserializeObject<T>(response.ToString());
             }
 
-            error = $"Try get Invoice status error: {response}";
+            error = $"Try get {what} status error: {response}";
             PluginContext.Log.Error(error);
             return null;
         }
