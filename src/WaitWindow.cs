@@ -5,8 +5,9 @@ using System.Windows.Controls;
 namespace Brarovo.Front.Api.PayKeeperSbp
 {
     /// <summary>
-    /// Окно ожидания оплаты по QR-коду. "Повторить" вызывает действие повтора; "Отмена"/"Закрыть"
-    /// выставляет PaymentProcessor.Cancel: до оплаты это отменяет платёж, после неё завершает его.
+    /// Окно ожидания оплаты по QR-коду. "Повторить" вызывает действие повтора; "Отмена"/"Закрыть",
+    /// как и закрытие самого окна, выставляет PaymentProcessor.Cancel: до оплаты это отменяет платёж,
+    /// после неё завершает его.
     /// </summary>
     public class WaitWindow : Window
     {
@@ -27,6 +28,7 @@ namespace Brarovo.Front.Api.PayKeeperSbp
             WindowStartupLocation = WindowStartupLocation.CenterScreen;
             _retry.Click += (s, e) => retry();
             _close.Click += (s, e) => PaymentProcessor.Cancel = true;
+            Closed += (s, e) => PaymentProcessor.Cancel = true;
             var buttons = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Center, Children = { _retry, _close } };
             Content = new StackPanel { Margin = new Thickness(20), VerticalAlignment = VerticalAlignment.Center, Children = { _title, _text, buttons } };
         }

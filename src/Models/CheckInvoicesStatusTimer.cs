@@ -367,11 +367,11 @@ namespace Brarovo.Front.Api.PayKeeperSbp.Models
                                 case "expired":
                                     PluginContext.Log.Error($"Invoice for order #{order.OrderNumber} (id: {order.OrderId}) has been {invoice.State} in PayKeeper.");
                                     PluginContext.Log.Info($"Deleting order #{order.OrderNumber} external data.");
-                                    // The first six characters of the invoice number are compared
-                                    // with today's date in ddMMyy form, so staff are alerted only
-                                    // for invoices from today. The number must have at least six
-                                    // characters, or Substring throws.
-                                    if (order.InvoiceNumber.ToString().Substring(0, 6).Contains(DateTime.Now.ToString("ddMMyy")))
+                                    // The invoice number must start with today's date, so staff
+                                    // are alerted only for invoices from today. The number was
+                                    // parsed from ddMMyy, so on days 1-9 it has lost the day's
+                                    // leading zero and starts with dMMyy.
+                                    if (order.InvoiceNumber.ToString().StartsWith(DateTime.Now.ToString("dMMyy")))
                                     {
                                         PluginContext.Operations.AddErrorMessage($"Счет на оплату заказа {order.OrderNumber} был отменен в PayKeeper. Отмените оплату и сформируйте QR-код заново.", PayKeeperSbpPlugin.PluginName);
                                     }
@@ -387,7 +387,7 @@ namespace Brarovo.Front.Api.PayKeeperSbp.Models
                                     {
                                         PluginContext.Log.Error($"Invoice for order #{order.OrderNumber} (id: {order.OrderId}) was not found in PayKeeper.");
                                         PluginContext.Log.Info($"Deleting order #{order.OrderNumber} external data.");
-                                        if (order.InvoiceNumber.ToString().Substring(0, 6).Contains(DateTime.Now.ToString("ddMMyy")))
+                                        if (order.InvoiceNumber.ToString().StartsWith(DateTime.Now.ToString("dMMyy")))
                                         {
                                             PluginContext.Operations.AddErrorMessage($"Счет на оплату заказа {order.OrderNumber} не найден в PayKeeper. Отмените оплату и сформируйте QR-код заново.", PayKeeperSbpPlugin.PluginName);
                                         }

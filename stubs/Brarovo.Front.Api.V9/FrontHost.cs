@@ -236,17 +236,28 @@ namespace Brarovo.Front.Api
             public void DeleteExternalPaymentItem(IPaymentItem paymentItem, IOrder order) => Remove(paymentItem, order);
             public void DeletePreliminaryPaymentItem(IPaymentItem paymentItem, IDeliveryOrder order) => Remove(paymentItem, order);
 
-            public void AddOrderExternalData(string key, ExternalDataItem data, IOrder order)
+            /// <summary>
+            /// On submit the host refuses public data changes of a closed order and any data change
+            /// of a deleted one.
+            /// </summary>
+            private void ChangeExternalData(IOrder order, Func<Order, bool> isPublic, Action<Order> change)
             {
                 var o = Get(order);
-                Changes.Add(() => o.ExternalData[key] = data);
+                Changes.Add(() =>
+                {
+                    if (o.Status == OrderStatus.Deleted)
+                        throw new InvalidOperationException("Cannot change external data of deleted order");
+                    if (o.Status == OrderStatus.Closed && isPublic(o))
+                        throw new InvalidOperationException("Cannot update public external data for closed order");
+                    change(o);
+                });
             }
 
+            public void AddOrderExternalData(string key, ExternalDataItem data, IOrder order)
+                => ChangeExternalData(order, o => data.IsPublic, o => o.ExternalData[key] = data);
+
             public void DeleteOrderExternalData(string key, IOrder order)
-            {
-                var o = Get(order);
-                Changes.Add(() => o.ExternalData.Remove(key));
-            }
+                => ChangeExternalData(order, o => o.ExternalData.TryGetValue(key, out var data) && data.IsPublic, o => o.ExternalData.Remove(key));
 
             public void ChangeReserveGuestsCount(int guestsCount, IReserve reserve)
             {

@@ -61,6 +61,16 @@ namespace PayKeeperSbp.Tests
             return gateway;
         }
 
+        /// <summary>Starts the customer screen stand-in and points the plug-in's web screen at it.</summary>
+        protected CustomerScreenStandIn StartCustomerScreen()
+        {
+            var screen = Serve(new CustomerScreenStandIn());
+            Settings.Default.qrDisplayType = 2;
+            Settings.Default.customerQrUrl = screen.Url.TrimEnd('/');
+            Settings.Default.customerQrType = "qr";
+            return screen;
+        }
+
         protected Order TableOrder(decimal sum) => Host.Add(new Order
         {
             Number = Interlocked.Increment(ref _lastOrderNumber),

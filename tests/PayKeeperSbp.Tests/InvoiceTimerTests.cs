@@ -16,12 +16,13 @@ namespace PayKeeperSbp.Tests
     public class InvoiceTimerTests : HostTest
     {
         private const string ApiLogin = "cloud-login";
+        private readonly PayKeeperGatewayStandIn _gateway;
         private readonly DeliveryCloudStandIn _cloud;
 
         /// <summary>Starts the invoice check as the plug-in's start does on the main terminal.</summary>
         public InvoiceTimerTests()
         {
-            StartGateway();
+            _gateway = StartGateway();
             _cloud = Serve(new DeliveryCloudStandIn(new[] { ApiLogin }));
             Settings.Default.transportApiUrl = _cloud.Url;
             Settings.Default.transportApiKey = ApiLogin;
@@ -51,8 +52,26 @@ namespace PayKeeperSbp.Tests
 
             var payment = order.Payments.Single();
             Assert.Equal((500m, PayKeeperType.Id), (payment.Sum, payment.Type.Id));
-            WaitFor(() => ExternalData(order) == null);
+            WaitFor(() => Host.Log.Lines.Any(l => l.Contains($"у закрытого заказа {order.Id}. Операция пропущена.")));
+            Assert.NotNull(ExternalData(order));
+            Assert.DoesNotContain(OrderExternalDataHelper.GetOrdersToCheckList(), c => c.OrderId == order.Id);
             Assert.Null(StorageData.GetData(order.Id));
+        }
+
+        [Fact]
+        public void ReturnRefundsThePaymentOnTheGatewayAndStornsTheOrder()
+        {
+            Settings.Default.paidOrder = true;
+            var order = TableOrder(500m);
+            var check = Bill(order, 500m);
+            Open(check.QrLink);
+            WaitFor(() => order.Status == OrderStatus.Closed);
+
+            new PaymentProcessor().ReturnPayment(500m, order.Id, PayKeeperType.Id, Guid.NewGuid(), null, null, null, Host.ViewManager, new PaymentDataContext());
+
+            Assert.Equal("refunded", _gateway.Payments[check.PkPaymentId].Status);
+            Assert.Contains(order.Id, PayKeeperSbpPlugin.StornedOrders);
+            Assert.Empty(Host.ViewManager.Shown);
         }
 
         [Fact]

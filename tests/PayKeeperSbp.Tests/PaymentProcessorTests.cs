@@ -32,18 +32,6 @@ namespace PayKeeperSbp.Tests
             => _processor.ReturnPayment(sum, orderId, PayKeeperType.Id, Guid.NewGuid(), null, null, null, Host.ViewManager, new PaymentDataContext());
 
         [Fact]
-        public void ReturnRefundsThePaymentOnTheGatewayAndStornsTheOrder()
-        {
-            var (orderId, paymentId) = PaidOrder(500m);
-
-            Return(500m, orderId);
-
-            Assert.Equal("refunded", _gateway.Payments[paymentId].Status);
-            Assert.Contains(orderId, PayKeeperSbpPlugin.StornedOrders);
-            Assert.Empty(Host.ViewManager.Shown);
-        }
-
-        [Fact]
         public void RefusedRefundIsTriedAgainOnYesAndLeftToTheCashierOnNo()
         {
             var (orderId, paymentId) = PaidOrder(500m);

@@ -20,10 +20,7 @@ namespace PayKeeperSbp.Tests
 
         public CustomerScreenTests()
         {
-            _screen = Serve(new CustomerScreenStandIn());
-            Settings.Default.qrDisplayType = 2;
-            Settings.Default.customerQrUrl = _screen.Url.TrimEnd('/');
-            Settings.Default.customerQrType = "qr";
+            _screen = StartCustomerScreen();
             Settings.Default.hideAdvertise = true;
             Settings.Default.qrTextBefore = "Оплатите по QR";
         }
