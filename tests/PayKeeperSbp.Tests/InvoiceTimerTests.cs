@@ -41,14 +41,21 @@ namespace PayKeeperSbp.Tests
 
         private string ExternalData(Order order) => Host.TryGetOrderExternalDataByKey(order, "PayKeeperSbp");
 
+        /// <summary>A table order billed, paid by its QR link, then paid and closed by the check with paidOrder.</summary>
+        private (Order Order, OrderToCheck Check) PaidAndClosedOrder(decimal sum)
+        {
+            Settings.Default.paidOrder = true;
+            var order = TableOrder(sum);
+            var check = Bill(order, sum);
+            Open(check.QrLink);
+            WaitFor(() => order.Status == OrderStatus.Closed);
+            return (order, check);
+        }
+
         [Fact]
         public void PaidTableOrderIsPaidAndClosedWithPaidOrder()
         {
-            Settings.Default.paidOrder = true;
-            var order = TableOrder(500m);
-            Open(Bill(order, 500m).QrLink);
-
-            WaitFor(() => order.Status == OrderStatus.Closed);
+            var (order, _) = PaidAndClosedOrder(500m);
 
             var payment = order.Payments.Single();
             Assert.Equal((500m, PayKeeperType.Id), (payment.Sum, payment.Type.Id));
@@ -61,11 +68,7 @@ namespace PayKeeperSbp.Tests
         [Fact]
         public void ReturnRefundsThePaymentOnTheGatewayAndStornsTheOrder()
         {
-            Settings.Default.paidOrder = true;
-            var order = TableOrder(500m);
-            var check = Bill(order, 500m);
-            Open(check.QrLink);
-            WaitFor(() => order.Status == OrderStatus.Closed);
+            var (order, check) = PaidAndClosedOrder(500m);
 
             new PaymentProcessor().ReturnPayment(500m, order.Id, PayKeeperType.Id, Guid.NewGuid(), null, null, null, Host.ViewManager, new PaymentDataContext());
 
