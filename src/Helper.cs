@@ -72,26 +72,29 @@ namespace Brarovo.Front.Api.PayKeeperSbp
                 if (Settings.Default.qrDisplayType == 2)
                 {
                     // ECC level Q, no forced UTF-8, default ECI. Version -1 lets QRCoder pick the
-                    // smallest version that fits.
-                    var qrGenerator = new global::QRCoder.QRCode(
-                        new global::QRCoder.QRCodeGenerator().CreateQrCode(
+                    // smallest version that fits. Every QR object, the image and the stream are
+                    // disposed once the bytes are taken.
+                    using (var generator = new global::QRCoder.QRCodeGenerator())
+                    using (var qrData = generator.CreateQrCode(
                             qr,
                             global::QRCoder.QRCodeGenerator.ECCLevel.Q,
                             false,
                             false,
                             global::QRCoder.QRCodeGenerator.EciMode.Default,
                             -1
-                        )
-                    );
+                        ))
+                    using (var qrGenerator = new global::QRCoder.QRCode(qrData))
                     // 20 pixels per module, with a 4-module quiet zone on each side. For example,
                     // a version 4 code (33 modules) gives (33+8)*20 = 820 pixels square.
-                    var img = qrGenerator.GetGraphic(20);
-                    var ms = new System.IO.MemoryStream();
-                    // GIF here must match the "data:image/gif" prefix in CustomerQr.Show.
-                    img.Save(ms, System.Drawing.Imaging.ImageFormat.Gif);
-                    var bytes = ms.ToArray();
+                    using (var img = qrGenerator.GetGraphic(20))
+                    using (var ms = new System.IO.MemoryStream())
+                    {
+                        // GIF here must match the "data:image/gif" prefix in CustomerQr.Show.
+                        img.Save(ms, System.Drawing.Imaging.ImageFormat.Gif);
+                        var bytes = ms.ToArray();
 
-                    CustomerQr.Show(Settings.Default.qrTextBefore, sum, bytes);
+                        CustomerQr.Show(Settings.Default.qrTextBefore, sum, bytes);
+                    }
                 }
 
                 if (Settings.Default.qrDisplayType == 3)

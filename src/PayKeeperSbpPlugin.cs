@@ -47,8 +47,9 @@ namespace Brarovo.Front.Api.PayKeeperSbp
         public static List<Guid> ForcedPaymentTypesIds = new List<Guid>();
         private object _lockObject = new object();
         private readonly bool _isMainTerminal = PluginContext.Operations.GetHostTerminalSettings().IsMainTerminal;
-        private Guid _processingClosedOrderId = Guid.Empty;
+        private readonly HashSet<Guid> _processingClosedOrderIds = new HashSet<Guid>();
         private readonly object _processingClosedOrderLock = new object();
+        private static bool _ownsUiDispatcher;
         private IDisposable _orderEditButton;
         private IDisposable _deliveryOrderEditButton;
         private Guid _deliveryOrderEditButtonId;
@@ -65,6 +66,7 @@ namespace Brarovo.Front.Api.PayKeeperSbp
             {
                 return;
             }
+            _ownsUiDispatcher = true;
             using (var uiThreadStartedSignal = new ManualResetEvent(false))
             {
                 var thread = new Thread(() =>
@@ -84,8 +86,9 @@ namespace Brarovo.Front.Api.PayKeeperSbp
         }
         private static void ShutdownUiDispatcher()
         {
-            // Application.Current is assumed non-null here. This shuts down whichever dispatcher
-            // is current, including the host's own if one existed.
+            // Only the dispatcher this plug-in started is shut down; the host's own keeps running.
+            if (!_ownsUiDispatcher)
+                return;
             Application.Current.Dispatcher.BeginInvokeShutdown(DispatcherPriority.Normal);
         }
         #endregion
@@ -199,18 +202,17 @@ namespace Brarovo.Front.Api.PayKeeperSbp
                                     );
                                 BillCheque(data.orderId);
                                 PayKeeperData d = StorageData.GetData(data.orderId);
-                                // d is used before the null check below, so a missing record
-                                // throws NullReferenceException here rather than "NOT FOUND".
-                                // StorageData.Save persists the prepayment flag.
+                                // A missing record gives "NOT FOUND". StorageData.Save persists
+                                // the prepayment flag.
+                                if (d == null) throw new Exception("NOT FOUND");
                                 d.prepayment = true;
                                 StorageData.Save();
-                                if (d == null) throw new Exception("NOT FOUND");
                                 return d.response?.qr_link;
                             }
                         )
                     );
                 // Only the main terminal watches orders and registers the payment system. On other
-                // terminals _paymentProcessor stays null, so the PaymentType getter throws there.
+                // terminals _paymentProcessor stays null.
                 if (_isMainTerminal)
                 {
                     _subscriptions.Add(PluginContext.Notifications.OrderChanged.Subscribe(this));
@@ -540,14 +542,12 @@ QR-код на оплату не будет сгенерирован", PluginNam
         private async Task ProcessOrderClosedWithDelayAsync(IOrder order)
         {
             const int delayInMilliseconds = 5000;
-            // Only one order id is tracked. A second closing order arriving during the delay
-            // replaces the id, so the first one's finally clears the guard early. Only immediate
-            // repeats of the same id are skipped.
+            // Each order id is tracked while it is processed, so repeats of an id already being
+            // processed are skipped.
             lock (_processingClosedOrderLock)
             {
-                if (_processingClosedOrderId == order.Id)
+                if (!_processingClosedOrderIds.Add(order.Id))
                     return;
-                _processingClosedOrderId = order.Id;
             }
             try
             {
@@ -608,7 +608,7 @@ QR-код на оплату не будет сгенерирован", PluginNam
             {
                 lock (_processingClosedOrderLock)
                 {
-                    _processingClosedOrderId = Guid.Empty;
+                    _processingClosedOrderIds.Remove(order.Id);
                 }
             }
         }
@@ -698,9 +698,9 @@ QR-код на оплату не будет сгенерирован", PluginNam
                     PluginContext.Log.Info("BillCheque " + orderId.ToString());
                     IOrder order = PluginContext.Operations.GetOrderById(orderId);  
                     decimal sum = GetSum(order);
-                    // A zero sum means nothing is left to pay, so no invoice is created. A
-                    // negative sum still goes on to create an invoice.
-                    if (sum == decimal.Zero) return null;
+                    // A zero or negative sum means nothing is left to pay, so no invoice is
+                    // created.
+                    if (sum <= decimal.Zero) return null;
                     PayKeeperData d = StorageData.GetData(orderId);
                     if (d?.response != null)
                     {
@@ -1259,15 +1259,17 @@ QR-код на оплату не будет сгенерирован", PluginNam
             {
                 subscription.Dispose();
             }
+            AppDomain.CurrentDomain.UnhandledException -= CurrentDomain_UnhandledException;
+            TaskScheduler.UnobservedTaskException -= TaskScheduler_UnobservedTaskException;
             ShutdownUiDispatcher();
         }
         public static IPaymentType PaymentType
         {
             get
             {
-                // Requires _paymentProcessor, which is set only on the main terminal. Otherwise
-                // this throws NullReferenceException.
-                var r = PluginContext.Operations.GetActivePaymentTypes(_paymentProcessor.PaymentSystemKey);
+                // _paymentProcessor is set only on the main terminal; elsewhere the plug-in's own
+                // name is the same payment system key.
+                var r = PluginContext.Operations.GetActivePaymentTypes(_paymentProcessor?.PaymentSystemKey ?? PluginName);
                 return r?.FirstOrDefault();
             }
         }

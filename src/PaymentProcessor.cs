@@ -295,13 +295,13 @@ namespace Brarovo.Front.Api.PayKeeperSbp
                             {
                                 watch.Stop();
                             }
-                            // On cancel, any last status other than created or pending ends the
+                            // On cancel, a last status that counts as money received ends the
                             // payment normally. That status is kept as rollback data and written
                             // to <orderId>.json in the plugin storage folder. With no response, or
-                            // one still created or pending, the payment is cancelled.
+                            // one still waiting or failed, the payment is cancelled.
                             if (Cancel)
                             {
-                                if (response != null && response.status != "created" && response.status != "pending")
+                                if (response != null && (response.status == "stuck" || response.status == "success" || response.status == "obtained"))
                                 {
                                     context.SetRollbackData(response);
                                     File.WriteAllText(Path.Combine(PluginContext.Integration.GetDataStorageDirectoryPath(), order.Id.ToString() + ".json"), JsonConvert.SerializeObject(response));
@@ -440,7 +440,7 @@ namespace Brarovo.Front.Api.PayKeeperSbp
 
                             if (Cancel)
                             {
-                                if (response != null && response.status != "created" && response.status != "pending")
+                                if (response != null && (response.status == "stuck" || response.status == "success" || response.status == "obtained"))
                                 {
                                     context.SetRollbackData(response);
                                     File.WriteAllText(Path.Combine(PluginContext.Integration.GetDataStorageDirectoryPath(), order.Id.ToString() + ".json"), JsonConvert.SerializeObject(response));
@@ -586,7 +586,7 @@ namespace Brarovo.Front.Api.PayKeeperSbp
 
                             if (Cancel)
                             {
-                                if (response != null && response.status != "created" && response.status != "sent")
+                                if (response != null && response.status == "paid")
                                 {
                                     context.SetRollbackData(response);
                                     File.WriteAllText(Path.Combine(PluginContext.Integration.GetDataStorageDirectoryPath(), order.Id.ToString() + ".json"), JsonConvert.SerializeObject(response));
@@ -710,6 +710,9 @@ namespace Brarovo.Front.Api.PayKeeperSbp
                             if (PayKeeperSbpPlugin.PayKeeperClient.RefundOrderPayment(orderPaymentNumber, orderSum, sum, out status, out error))
                             {
                                 PluginContext.Log.Info(string.Format("Payment returned successfully ({0})", order.Number));
+                                // A "Yes" before this retry must not repeat the refund that
+                                // has now gone through.
+                                isTryAgain = false;
                                 break;
                             }
                             else

@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.IO.Ports;
 using System.Text;
@@ -27,8 +28,12 @@ namespace Brarovo.Front.Api.PayKeeperSbp
             sp.Open();
 
             // A background task logs every line the device sends. It blocks in ReadLine and runs
-            // for the life of the process.
-            Task.Run(() => { while (true) PluginContext.Log.Info("Com read: " + sp.ReadLine()); });
+            // for the life of the process, or until a read fails, which it logs.
+            Task.Run(() =>
+            {
+                try { while (true) PluginContext.Log.Info("Com read: " + sp.ReadLine()); }
+                catch (Exception e) { PluginContext.Log.Error("Com read stopped: " + e); }
+            });
         }
 
         static Qr3 _instance;

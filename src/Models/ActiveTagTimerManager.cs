@@ -11,7 +11,7 @@ namespace Brarovo.Front.Api.PayKeeperSbp.Models
     {
         /// <summary>
         /// One timer per order id, shared by every caller in the process; ConcurrentDictionary lets
-        /// start, stop and queries run from different threads without a lock.
+        /// stop and queries run from different threads without a lock.
         /// </summary>
         private static readonly ConcurrentDictionary<Guid, CheckPaymentStatusTimer> _activeTimers = new ConcurrentDictionary<Guid, CheckPaymentStatusTimer>();
         /// <summary>
@@ -26,18 +26,22 @@ namespace Brarovo.Front.Api.PayKeeperSbp.Models
         public static void StartPaymentCheck(Guid orderId, long paymentId, IOperationService os, IViewManager vm,
             Action<Guid, IViewManager> onPaymentReceived, Action<Guid, IViewManager, string> onError)
         {
-            // Останавливаем существующий таймер для этого заказа, если он есть
-            if (_activeTimers.TryGetValue(orderId, out var existingTimer))
+            // Starts and StopAllTimers take turns, so no timer is replaced or cleared unstopped.
+            lock (_activeTimers)
             {
-                existingTimer.Stop();
-            }
+                // Останавливаем существующий таймер для этого заказа, если он есть
+                if (_activeTimers.TryGetValue(orderId, out var existingTimer))
+                {
+                    existingTimer.Stop();
+                }
 
-            // Создаем и запускаем новый таймер
-            var timer = new CheckPaymentStatusTimer(orderId, paymentId, os, vm, _checkInterval, onPaymentReceived, onError);
-            // The indexer overwrites any earlier entry, so the stopped old timer drops out of the
-            // map and only the new one stays reachable.
-            _activeTimers[orderId] = timer;
-            timer.Start();
+                // Создаем и запускаем новый таймер
+                var timer = new CheckPaymentStatusTimer(orderId, paymentId, os, vm, _checkInterval, onPaymentReceived, onError);
+                // The indexer overwrites any earlier entry, so the stopped old timer drops out of the
+                // map and only the new one stays reachable.
+                _activeTimers[orderId] = timer;
+                timer.Start();
+            }
 
             PluginContext.Log.Info($"Active tag timer started for order {orderId}");
         }
@@ -69,13 +73,16 @@ namespace Brarovo.Front.Api.PayKeeperSbp.Models
         /// </summary>
         public static void StopAllTimers()
         {
-            foreach (var timer in _activeTimers.Values)
+            // Under the same lock as StartPaymentCheck, so no timer is added during the loop and
+            // cleared here without being stopped.
+            lock (_activeTimers)
             {
-                timer.Stop();
+                foreach (var timer in _activeTimers.Values)
+                {
+                    timer.Stop();
+                }
+                _activeTimers.Clear();
             }
-            // Values is a snapshot, so a timer added during the loop is cleared here without being
-            // stopped.
-            _activeTimers.Clear();
         }
     }
 }

@@ -27,7 +27,8 @@ namespace Brarovo.Front.Api.PayKeeperSbp.Models
         /// </summary>
         private static Data.Security.ICredentials _credentials = PluginContext.Operations.AuthenticateByPin(Settings.Default.iikoUserPin);
 
-        public static bool _isWorking = false;
+        /// <summary>1 while a tick runs; a tick that finds it set is skipped.</summary>
+        public static int _isWorking = 0;
 
         /// <summary>
         /// API Транспорта iiko
@@ -47,7 +48,8 @@ namespace Brarovo.Front.Api.PayKeeperSbp.Models
             }
 
             // The interval setting is in seconds; for example, 15 gives 15000 ms. AutoReset keeps
-            // the timer firing, and a new tick can start while an earlier one is still running.
+            // the timer firing; a tick that starts while an earlier one is still running returns
+            // at once.
             _timer = new Timer(Settings.Default.requestsTimeOut * 1000);
             _timer.Elapsed += OnTimedEvent;
             _timer.AutoReset = true;
@@ -61,6 +63,10 @@ namespace Brarovo.Front.Api.PayKeeperSbp.Models
         /// </summary>
         private static void OnTimedEvent(Object source, ElapsedEventArgs e)
         {
+            if (Interlocked.CompareExchange(ref _isWorking, 1, 0) != 0)
+            {
+                return;
+            }
             try
             {
                 var ordersIds = OrderExternalDataHelper.GetOrdersToCheckList();
@@ -155,10 +161,16 @@ namespace Brarovo.Front.Api.PayKeeperSbp.Models
                                     // the ones that may be replaced by the PayKeeper amount.
                                     var extPayment = currentOrder.Payments?.Where(x => !PayKeeperSbpPlugin.ForcedPaymentTypesIds.Contains(x.Type.Id)).ToList();
 
-                                    // With RemovePrepays on, the existing payments are removed
-                                    // first and the full invoice amount is then added as a single
-                                    // PayKeeper payment.
-                                    if (extPayment != null && extPayment.Count > 0 && PayKeeperSbpPlugin.RemovePrepays)
+                                    // The invoice amount is added once: an order that stays tracked
+                                    // (a courier order not yet on its way) keeps its payments on
+                                    // later ticks. With RemovePrepays on, the existing payments are
+                                    // removed first and the full invoice amount is then added as a
+                                    // single PayKeeper payment.
+                                    if (order.PaymentAdded)
+                                    {
+                                        PluginContext.Log.Info($"Payment of invoice {invoice.InvoiceId} is already added");
+                                    }
+                                    else if (extPayment != null && extPayment.Count > 0 && PayKeeperSbpPlugin.RemovePrepays)
                                     {
                                         PluginContext.Log.Info($"Deleting order payments ({extPayment.Count})");
                                         foreach (var payment in extPayment)
@@ -242,6 +254,11 @@ namespace Brarovo.Front.Api.PayKeeperSbp.Models
                                             PluginContext.Log.Info($"Payment added {sum} ({PayKeeperSbpPlugin.PayKeeperPaymentType.Name})");
                                         }
                                     }
+                                    if (!order.PaymentAdded)
+                                    {
+                                        order.PaymentAdded = true;
+                                        OrderExternalDataHelper.TryAddOrUpdate(currentOrder, order, PluginContext.Operations, out _);
+                                    }
                                     // Reloaded so the status checks below see the payments just
                                     // added.
                                     currentOrder = PluginContext.Operations.GetOrderById(orderGuid);
@@ -322,8 +339,10 @@ namespace Brarovo.Front.Api.PayKeeperSbp.Models
                                         }
                                     }
                                     // _transportApiClient exists only when closeDeliveryOrder is
-                                    // set, and this condition requires that setting.
-                                    if (currentOrder is IDeliveryOrder && currentOrder.OrderType.OrderServiceType == Data.Organization.OrderServiceTypes.DeliveryByCourier && Settings.Default.closeDeliveryOrder)
+                                    // set, and this condition requires that setting. A delivery not
+                                    // yet on its way is not closed.
+                                    if (currentOrder is IDeliveryOrder && currentOrder.OrderType.OrderServiceType == Data.Organization.OrderServiceTypes.DeliveryByCourier && Settings.Default.closeDeliveryOrder
+                                        && (currentOrder as IDeliveryOrder).DeliveryStatus >= Data.Brd.DeliveryStatus.OnWay)
                                     {
                                         //Закрытие заказа
                                         PluginContext.Log.Info("Closing order by apiTransport.");
@@ -399,13 +418,14 @@ namespace Brarovo.Front.Api.PayKeeperSbp.Models
                         catch (Brarovo.Front.Api.Exceptions.PaymentActionFailedException excp)
                         {
                             // Without an open personal shift no payment can be made, so the whole
-                            // tick ends. Other PaymentActionFailedException cases are swallowed,
-                            // and action stays empty.
+                            // tick ends. Other PaymentActionFailedException cases are logged, and
+                            // action stays empty.
                             if (excp.Message.Contains("UserPersonalSessionNotOpened"))
                             {
                                 PluginContext.Operations.AddErrorMessage("Необходимо открыть личную смену у пользователя с пинкодом " + Settings.Default.iikoUserPin, PayKeeperSbpPlugin.PluginName);
                                 return;
                             }
+                            PluginContext.Log.Error($"{excp}");
                         }
                         catch (Exception exc)
                         {
@@ -443,6 +463,10 @@ namespace Brarovo.Front.Api.PayKeeperSbp.Models
             catch (Exception ex)
             {
                 PluginContext.Log.Error($"{ex}");
+            }
+            finally
+            {
+                _isWorking = 0;
             }
         }
 

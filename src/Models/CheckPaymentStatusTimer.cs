@@ -38,10 +38,10 @@ namespace Brarovo.Front.Api.PayKeeperSbp.Models
         public bool IsActive => _timer?.Enabled ?? false;
 
         /// <summary>
-        /// Skips a tick while a check is running. The flag is not an atomic test-and-set, so two
-        /// ticks at the same moment can still overlap.
+        /// 1 while a check is running; set by an atomic test-and-set, so a tick that finds it set
+        /// is skipped.
         /// </summary>
-        private volatile bool _isChecking = false;
+        private int _isChecking = 0;
         private volatile bool _stopRequested = false;
 
         public CheckPaymentStatusTimer(
@@ -87,9 +87,8 @@ namespace Brarovo.Front.Api.PayKeeperSbp.Models
 
         private void OnTimerElapsed(object sender, ElapsedEventArgs e)
         {
-            if (_isChecking || _stopRequested) return;
+            if (_stopRequested || System.Threading.Interlocked.CompareExchange(ref _isChecking, 1, 0) != 0) return;
             
-            _isChecking = true;
             try
             {
                 CheckOrderStatus();
@@ -100,7 +99,7 @@ namespace Brarovo.Front.Api.PayKeeperSbp.Models
             }
             finally
             {
-                _isChecking = false;
+                _isChecking = 0;
             }
         }
 

@@ -139,12 +139,19 @@ namespace Brarovo.Front.Api.PayKeeperSbp.Models
                 {
                     try
                     {
+                        // Only the requested order, when it is the one open on the screen: another
+                        // open order keeps its data, and the deletion is tried again.
+                        var deleted = false;
                         PluginContext.Operations.TryEditCurrentOrder(x =>
                         {
+                            if (x.Item1.Id != orderId)
+                                return;
                             x.Item2.DeleteOrderExternalData("PayKeeperSbp", x.Item1, _credentials);
                             PluginContext.Log.Info($"Данные PayKeeper для заказа {x.Item1.Number} ({x.Item1.Id}) удалены через TryEditCurrentOrder");
+                            deleted = true;
                         });
-                        break;
+                        if (deleted)
+                            break;
                     }
                     catch (Exception eex)
                     {

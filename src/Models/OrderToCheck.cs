@@ -13,6 +13,8 @@ namespace Brarovo.Front.Api.PayKeeperSbp.Models
         public string QrLink { get; set; }
         public long PkInvoiceId { get; set; }
         public string PkInvoiceLink { get; set; }
+        /// <summary>Set once the invoice check has added the paid amount to the order.</summary>
+        public bool PaymentAdded { get; set; }
 
         public OrderToCheck(Guid orderId, long orderNumber, decimal orderResultSum, long pkPymentId, string qrCode, string qrLink, long pkInvoiceId, string pkInvoiceLink)
         {

@@ -378,6 +378,8 @@ namespace Brarovo.Front.Api.Data.Orders
         public List<PaymentItem> Payments { get; } = new List<PaymentItem>();
         public List<Guest> Guests { get; } = new List<Guest>();
         public List<Guid> CustomerIds { get; } = new List<Guid>();
+        /// <summary>Held by another terminal's edit session: the host refuses changes to it.</summary>
+        public bool Locked { get; set; }
         /// <summary>External data by key, as the host keeps it with the order.</summary>
         public Dictionary<string, ExternalDataItem> ExternalData { get; } = new Dictionary<string, ExternalDataItem>();
         IReadOnlyList<IOrderItem> IOrder.Items => Items;

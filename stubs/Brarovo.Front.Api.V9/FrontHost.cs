@@ -19,6 +19,7 @@ using Brarovo.Front.Api.Data.Screens;
 using Brarovo.Front.Api.Data.Security;
 using Brarovo.Front.Api.Editors;
 using Brarovo.Front.Api.Editors.Stubs;
+using Brarovo.Front.Api.Exceptions;
 using Brarovo.Front.Api.UI;
 
 namespace Brarovo.Front.Api
@@ -199,7 +200,11 @@ namespace Brarovo.Front.Api
 
             public EditSession(FrontHost host) { _host = host; }
 
-            private Order Get(IOrder order) => _host.Find(order.Id) ?? throw new InvalidOperationException($"Order {order.Id} not found");
+            private Order Get(IOrder order)
+            {
+                var o = _host.Find(order.Id) ?? throw new InvalidOperationException($"Order {order.Id} not found");
+                return o.Locked ? throw new EntityAlreadyInUseException() : o;
+            }
 
             private static PaymentItem Payment(Order order, Guid paymentId)
                 => order.Payments.FirstOrDefault(p => p.Id == paymentId) ?? throw new InvalidOperationException($"Payment {paymentId} not found in order {order.Number}");

@@ -70,6 +70,11 @@ namespace PayKeeperSbp.Tests
             Assert.Equal(600m, (decimal)full[0]["sum"]);
             Assert.Null(part);
             Assert.All(fixedTax, x => Assert.Equal("vat0", (string)x["tax"]));
+
+            var discounted = TableOrder(540m);
+            discounted.Items.Add(new ProductItem { Product = new Product { Name = "Пицца" }, Price = 300m, Amount = 2, ResultSum = 540m, TaxPercent = 20 });
+            var line = JArray.Parse(_gateway.Invoices[(long)Client.CreateInvoice(discounted, 540m, DateTime.Now.AddHours(1))["invoice_id"]].Cart).Single();
+            Assert.Equal((270m, 540m), ((decimal)line["price"], (decimal)line["sum"]));
         }
 
         [Fact]
@@ -185,6 +190,15 @@ namespace PayKeeperSbp.Tests
             Assert.Equal(12.34m, payment.NormalizeSum(12.349m));
             Assert.Equal(12.34m, payment.NormalizeSum("12,349"));
             Assert.Equal(0m, payment.NormalizeSum("abc"));
+
+            var discounted = new PayKeeperPayment();
+            discounted.SetOrderTotal(250m);
+            discounted.UpdateFiscalCart("create", "Чай", 100m, 3);
+            discounted.SetDiscounts(true);
+            Assert.Equal((83.33m, 249.99m), ((decimal)discounted.FiscalCart[0]["price"], (decimal)discounted.FiscalCart[0]["sum"]));
+
+            discounted.SetOrderParams(250m, clientId: "O'Brien", formUrl: "/create/");
+            Assert.Contains("name='clientid' value='O&#39;Brien'", discounted.GetDefaultPaymentForm("sign"));
         }
 
         [Fact]

@@ -107,14 +107,34 @@ namespace PayKeeperSbp.Tests
         [Fact]
         public void PaidDeliveryNotYetOnTheWayIsWarnedAboutAndStaysTracked()
         {
-            var order = CourierOrder(450m, DeliveryStatus.Waiting);
+            var order = CourierOrder(800m, DeliveryStatus.Waiting);
             Open(Bill(order, 450m).QrLink);
 
-            WaitFor(() => Host.Warnings.Any(w => w.StartsWith($"Не могу перевести заказ №{order.Number} в статус \"Доставлен\"\nПереведите")));
+            // A later check warns again and neither adds the amount again nor closes the delivery.
+            WaitFor(() => Host.Warnings.Count(w => w.StartsWith($"Не могу перевести заказ №{order.Number} в статус \"Доставлен\"\nПереведите")) >= 2);
 
-            Assert.True(order.Payments.Single().IsPreliminary);
+            Assert.Equal((450m, true), (order.Payments.Single().Sum, order.Payments.Single().IsPreliminary));
             Assert.Equal(DeliveryStatus.Waiting, order.DeliveryStatus);
             Assert.NotNull(ExternalData(order));
+            Assert.Empty(_cloud.ClosedDeliveries);
+        }
+
+        [Fact]
+        public void OrderHeldByAnotherEditSessionGetsTheAmountOnceItIsFree()
+        {
+            var order = TableOrder(800m);
+            var check = Bill(order, 500m);
+            order.Locked = true;
+            Open(check.QrLink);
+
+            WaitFor(() => Host.Errors.Contains($"Не могу добавить внешний платеж PayKeeper, необходимо выйти из заказа {order.Number}"));
+            // Later ticks come while the first one waits for the order.
+            System.Threading.Thread.Sleep(2500);
+            order.Locked = false;
+            WaitFor(() => Host.NotificationMessages.Contains($"Поступила оплата в заказ #{order.Number}"));
+            System.Threading.Thread.Sleep(3500);
+
+            Assert.Equal(500m, order.Payments.Single().Sum);
         }
 
         [Fact]
@@ -152,6 +172,11 @@ namespace PayKeeperSbp.Tests
 
                 Assert.Equal($"Login {ApiLogin} is not authorized.", error.InnerException.Message);
             }
+
+            // A token address that refuses in other words (here the gateway's) fails at once.
+            Settings.Default.transportApiUrl = _gateway.Url;
+            var refused = Assert.Throws<AggregateException>(() => System.Threading.Tasks.Task.Run(() => new TransportApiClient()).Wait(TimeSpan.FromSeconds(10)));
+            Assert.Equal("An error occurred while trying to get a _token.", refused.InnerException.Message);
         }
     }
 }

@@ -49,6 +49,36 @@ namespace PayKeeperSbp.Tests
         }
 
         [Fact]
+        public void RefundThatGoesThroughOnRetryIsMadeOnce()
+        {
+            var order = TableOrder(500m);
+            var check = Bill(order, 500m);
+
+            // The refund is refused while the QR is unpaid; the customer pays before "Да".
+            _processor.ReturnPayment(200m, order.Id, PayKeeperType.Id, Guid.NewGuid(), null, null, null, new PayThenRetry(check.QrLink), new PaymentDataContext());
+
+            Assert.Equal(200m, _gateway.Payments[check.PkPaymentId].Refunded);
+        }
+
+        /// <summary>The cashier answers "Да" once the QR link has been paid.</summary>
+        private sealed class PayThenRetry : Brarovo.Front.Api.UI.IViewManager
+        {
+            private readonly string _qrLink;
+            public PayThenRetry(string qrLink) => _qrLink = qrLink;
+            public bool? ShowYesNoCancelPopup(string title, string message)
+            {
+                Open(_qrLink);
+                return true;
+            }
+            public void ShowOkPopup(string title, string message, string okButtonText = "OK") { }
+            public bool ShowOkCancelPopup(string title, string message, string buttonOkText = "OK", string buttonCancelText = "Отмена") => throw new NotSupportedException();
+            public void ShowErrorPopup(string message) { }
+            public int ShowChooserPopup(string title, System.Collections.Generic.IReadOnlyList<string> items, int selectedIndex, Brarovo.Front.Api.UI.ButtonWidth buttonWidth) => throw new NotSupportedException();
+            public void ChangeProgressBarMessage(string message) { }
+            public void NavigateToOrderAfterOperation(Brarovo.Front.Api.Data.Orders.IOrder order) { }
+        }
+
+        [Fact]
         public void RefusedRefundIsCancelledOnCancel()
         {
             var (orderId, _) = PaidOrder(500m);

@@ -38,6 +38,19 @@ namespace PayKeeperSbp.Tests
             OrderExternalDataHelper.DeleteOrderInfo(order.Id);
             Assert.Null(OrderExternalDataHelper.GetOrderToCheck(order.Id));
             Assert.Equal(0, OrderExternalDataHelper.GetOrderPaymentNumber(order.Id));
+
+            // Held by another edit session while another order is open on the screen: that
+            // order keeps its data, and the deletion waits until the order is free.
+            var onScreen = TableOrder(200m);
+            OrderExternalDataHelper.TryAddOrUpdate(onScreen, new OrderToCheck(onScreen.Id, onScreen.Number, 200m, 0, "", "", 66, ""), Host, out _);
+            OrderExternalDataHelper.TryAddOrUpdate(order, check, Host, out _);
+            (Host.EditedOrderId, order.Locked) = (onScreen.Id, true);
+            var deletion = System.Threading.Tasks.Task.Run(() => OrderExternalDataHelper.DeleteOrderInfo(order.Id));
+            System.Threading.Thread.Sleep(1000);
+            Assert.NotNull(OrderExternalDataHelper.GetOrderToCheck(onScreen.Id));
+            order.Locked = false;
+            Assert.True(deletion.Wait(TimeSpan.FromSeconds(10)));
+            Assert.Null(OrderExternalDataHelper.GetOrderToCheck(order.Id));
         }
 
         [Fact]

@@ -228,13 +228,15 @@ namespace Brarovo.Front.Api.PayKeeperSbp.Models.PayKeeper
             var refundCartList = new List<Dictionary<string, object>>();
             
             var result = RefundPaykeeperAsync(paymentNumber, orderResultSum, amount, JsonConvert.SerializeObject(refundCartList)).GetAwaiter().GetResult();
-            status = result["result"].ToString();
+            // A reply that is not an object or has no result gives an empty status, reported as
+            // a failed refund.
+            status = result?["result"]?.ToString() ?? string.Empty;
 
             // The message is read only for "fail". Any status other than "fail" or "success"
             // returns false with an empty errorMsg.
             if (status == "fail")
             {
-                errorMsg = result["msg"].ToString();
+                errorMsg = result["msg"]?.ToString() ?? string.Empty;
                 PluginContext.Log.Error("Error in method RefundOrderPayment from PayKeeper:\n  '" + errorMsg + "'");
             }
 
@@ -403,10 +405,10 @@ namespace Brarovo.Front.Api.PayKeeperSbp.Models.PayKeeper
                 if (item is IOrderProductItem p)
                 {
                     var productFiscalData = GetFiscalData(p.TaxPercent, p.Product.Type.ToString());
-                    // The unit price sent is the smaller of Price and ResultSum. For example,
-                    // Price 100 and ResultSum 80 sends 80. Price 100 and ResultSum 150 (quantity 2
-                    // with a surcharge) sends 100.
-                    pkObj.UpdateFiscalCart("create", p.Product.Name, p.ResultSum >= p.Price ? p.Price : p.ResultSum,
+                    // The unit price sent is Price, or the line total spread over the quantity when
+                    // a discount brings the total below Price times quantity. For example, Price
+                    // 100, quantity 2 and ResultSum 180 sends 90. A surcharge still sends Price.
+                    pkObj.UpdateFiscalCart("create", p.Product.Name, p.ResultSum >= p.Price * p.Amount ? p.Price : p.ResultSum / p.Amount,
                         p.Amount, 0, productFiscalData.Item1);
                     // The index must match the line UpdateFiscalCart just appended. The cart
                     // starts empty, so every UpdateFiscalCart in this method must be followed by
@@ -422,7 +424,7 @@ namespace Brarovo.Front.Api.PayKeeperSbp.Models.PayKeeper
                     foreach (var itm in p.AssignedModifiers)
                     {
                         var productModifierFiscalData = GetFiscalData(itm?.TaxPercent, itm.Product.Type.ToString());
-                        pkObj.UpdateFiscalCart("create", itm.Product.Name, itm.ResultSum >= itm.Price ? itm.Price : itm.ResultSum,
+                        pkObj.UpdateFiscalCart("create", itm.Product.Name, itm.ResultSum >= itm.Price * itm.Amount ? itm.Price : itm.ResultSum / itm.Amount,
                             itm.Amount, 0, productModifierFiscalData.Item1);
                         pkObj.FiscalCart[idx]["item_type"] = productModifierFiscalData.Item2;
                         if (!string.IsNullOrEmpty(productModifierFiscalData.Item3))
@@ -438,7 +440,7 @@ namespace Brarovo.Front.Api.PayKeeperSbp.Models.PayKeeper
                     if (i.PrimaryComponent != null)
                     {
                         var productCompoundPCFiscalData = GetFiscalData(i.PrimaryComponent?.TaxPercent, i.PrimaryComponent.Product.Type.ToString());
-                        pkObj.UpdateFiscalCart("create", i.PrimaryComponent.Product.Name, i.PrimaryComponent.ResultSum >= i.PrimaryComponent.Price ? i.PrimaryComponent.Price : i.PrimaryComponent.ResultSum,
+                        pkObj.UpdateFiscalCart("create", i.PrimaryComponent.Product.Name, i.PrimaryComponent.ResultSum >= i.PrimaryComponent.Price * i.Amount ? i.PrimaryComponent.Price : i.PrimaryComponent.ResultSum / i.Amount,
                             i.Amount, 0, productCompoundPCFiscalData.Item1);
                         pkObj.FiscalCart[idx]["item_type"] = productCompoundPCFiscalData.Item2;
                         if (!string.IsNullOrEmpty(productCompoundPCFiscalData.Item3))
@@ -452,7 +454,7 @@ namespace Brarovo.Front.Api.PayKeeperSbp.Models.PayKeeper
                     if (i.SecondaryComponent != null)
                     {
                         var productCompoundSCFiscalData = GetFiscalData(i.SecondaryComponent?.TaxPercent, i.SecondaryComponent.Product.Type.ToString());
-                        pkObj.UpdateFiscalCart("create", i.SecondaryComponent.Product.Name, i.SecondaryComponent.ResultSum >= i.SecondaryComponent.Price ? i.SecondaryComponent.Price : i.SecondaryComponent.ResultSum,
+                        pkObj.UpdateFiscalCart("create", i.SecondaryComponent.Product.Name, i.SecondaryComponent.ResultSum >= i.SecondaryComponent.Price * i.Amount ? i.SecondaryComponent.Price : i.SecondaryComponent.ResultSum / i.Amount,
                             i.Amount, 0, productCompoundSCFiscalData.Item1);
                         pkObj.FiscalCart[idx]["item_type"] = productCompoundSCFiscalData.Item2;
                         if (!string.IsNullOrEmpty(productCompoundSCFiscalData.Item3))
@@ -466,7 +468,7 @@ namespace Brarovo.Front.Api.PayKeeperSbp.Models.PayKeeper
                     foreach (var itm in i.CommonModifiers)
                     {
                         var productCompoundCMFiscalData = GetFiscalData(itm?.TaxPercent, itm.Product.Type.ToString());
-                        pkObj.UpdateFiscalCart("create", itm.Product.Name, itm.ResultSum >= itm.Price ? itm.Price : itm.ResultSum,
+                        pkObj.UpdateFiscalCart("create", itm.Product.Name, itm.ResultSum >= itm.Price * itm.Amount ? itm.Price : itm.ResultSum / itm.Amount,
                             itm.Amount, 0, productCompoundCMFiscalData.Item1);
                         pkObj.FiscalCart[idx]["item_type"] = productCompoundCMFiscalData.Item2;
                         if (!string.IsNullOrEmpty(productCompoundCMFiscalData.Item3))

@@ -148,10 +148,16 @@ namespace Brarovo.Front.Api.PayKeeperSbp.Models.PayKeeper
                 var request = new HttpRequestMessage(method, _imsUrl + endpoint);
                 request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
 
-                if (data != null)
+                if (data != null && method == HttpMethod.Get)
                 {
-                    // Data is always sent as a JSON body, even for GET, so paging and search
-                    // parameters travel in the body, not the query string.
+                    // GET may carry no body, so paging and search parameters travel in the query
+                    // string.
+                    request.RequestUri = new Uri(_imsUrl + endpoint + "?" + string.Join("&", JObject.FromObject(data).Properties()
+                        .Select(p => $"{Uri.EscapeDataString(p.Name)}={Uri.EscapeDataString(p.Value.ToString())}")), UriKind.RelativeOrAbsolute);
+                }
+                else if (data != null)
+                {
+                    // Other methods send the data as a JSON body.
                     request.Content = new StringContent(
                         Newtonsoft.Json.JsonConvert.SerializeObject(data),
                         Encoding.UTF8,
@@ -296,8 +302,7 @@ namespace Brarovo.Front.Api.PayKeeperSbp.Models.PayKeeper
         }
 
         /// <summary>
-        /// startFrom and limit go in the JSON body because MakeImsRequestAsync never builds a query
-        /// string.
+        /// startFrom and limit go in the query string, as MakeImsRequestAsync sends GET data.
         /// </summary>
         public async Task<JToken> GetProductsAsync(int startFrom = 0, int limit = 100)
         {

@@ -41,7 +41,11 @@ namespace Brarovo.Front.Api.PayKeeperSbp.Models.Transport.DTOs
 
         #region Private methods
 
-        private async Task<KeyValuePair<HttpStatusCode, string>> Request<T>(string url, T requestObject)
+        /// <summary>
+        /// An unauthorized answer renews the token and repeats the request once. The token request
+        /// itself, and a repeat, give the unauthorized answer back to the caller.
+        /// </summary>
+        private async Task<KeyValuePair<HttpStatusCode, string>> Request<T>(string url, T requestObject, bool renewToken = true)
         {
             var requestObjectString = JsonConvert.SerializeObject(requestObject, Formatting.Indented);
             var content = new StringContent(requestObjectString, Encoding.UTF8, "application/json");
@@ -57,9 +61,12 @@ namespace Brarovo.Front.Api.PayKeeperSbp.Models.Transport.DTOs
             
             if (stringResponse.Contains($"Login {ApiKey} is not authorized."))
                 throw new Exception($"Login {ApiKey} is not authorized.");
+
+            if (!renewToken || url.Contains("access_token"))
+                return new KeyValuePair<HttpStatusCode, string>(response.StatusCode, stringResponse);
             
             GetToken();
-            return await Request<T>(url, requestObject);
+            return await Request<T>(url, requestObject, false);
         }
 
         private void GetToken()
