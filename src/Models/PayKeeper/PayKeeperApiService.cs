@@ -152,8 +152,7 @@ namespace Brarovo.Front.Api.PayKeeperSbp.Models.PayKeeper
                 {
                     // GET may carry no body, so paging and search parameters travel in the query
                     // string.
-                    request.RequestUri = new Uri(_imsUrl + endpoint + "?" + string.Join("&", JObject.FromObject(data).Properties()
-                        .Select(p => $"{Uri.EscapeDataString(p.Name)}={Uri.EscapeDataString(p.Value.ToString())}")), UriKind.RelativeOrAbsolute);
+                    request.RequestUri = new Uri(_imsUrl + endpoint + "?" + ConvertToKeyValuePairs(JObject.FromObject(data).ToObject<Dictionary<string, object>>()), UriKind.RelativeOrAbsolute);
                 }
                 else if (data != null)
                 {
