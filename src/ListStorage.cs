@@ -32,16 +32,16 @@ namespace Brarovo.Front.Api.PayKeeperSbp
         /// <summary>
         /// Removes every record of the order and persists at once.
         /// </summary>
-        public void RemoveData(Guid OrderId)
+        public void RemoveData(Guid orderId)
         {
-            storage.GetData().RemoveAll(a => a.orderId == OrderId);
+            storage.GetData().RemoveAll(a => a.orderId == orderId);
             Save();
         }
 
-        internal T GetData(Guid OrderId)
+        internal T GetData(Guid orderId)
         {
             // The latest record for the order wins; returns default if there is none.
-            return storage.GetData().ToList().LastOrDefault((T a) => a.orderId == OrderId); ;
+            return storage.GetData().ToList().LastOrDefault((T a) => a.orderId == orderId);
         }
 
         internal List<T> GetAllData() => storage.GetData().ToList();
@@ -54,15 +54,15 @@ namespace Brarovo.Front.Api.PayKeeperSbp
         {
             Task.Run(() =>
             {
-            var items = PluginContext.Operations.GetTerminals();
-            var Data = this.GetData(orderId);
-            if (Data == null)
+            var terminals = PluginContext.Operations.GetTerminals();
+            var data = this.GetData(orderId);
+            if (data == null)
                 return;
-            foreach (var item in items.Where(a => a.Id != PluginContext.Operations.GetHostTerminal()?.Id))
+            foreach (var terminal in terminals.Where(a => a.Id != PluginContext.Operations.GetHostTerminal()?.Id))
             {
                 try
                 {
-                    PluginContext.Operations.CallExternalOperation<string, string>(21016318, "Brarovo.Front.Api.PayKeeperSbp", "Sync", JsonConvert.SerializeObject(Data), item, null, null);
+                    PluginContext.Operations.CallExternalOperation<string, string>(21016318, "Brarovo.Front.Api.PayKeeperSbp", "Sync", JsonConvert.SerializeObject(data), terminal, null, null);
                 }
                 catch (Exception)
                 {
@@ -90,7 +90,7 @@ namespace Brarovo.Front.Api.PayKeeperSbp
 
         #endregion
 
-        internal void RemoveAllata()
+        internal void RemoveAllData()
         {
             storage.RemoveAllData();
         }

@@ -111,7 +111,7 @@ namespace Brarovo.Front.Api.PayKeeperSbp
                         PluginContext.Notifications.CafeSessionOpening.Subscribe(
                             x =>
                             {
-                                StorageData.RemoveAllata();
+                                StorageData.RemoveAllData();
                                 StorageData.Save();
                             }
                         )

@@ -24,6 +24,6 @@ namespace Brarovo.Front.Api.PayKeeperSbp
 
         public static void RemoveData(Guid orderId) => _storage.RemoveData(orderId);
 
-        public static void RemoveAllata() => _storage.RemoveAllata();
+        public static void RemoveAllData() => _storage.RemoveAllData();
     }
 }

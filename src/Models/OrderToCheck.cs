@@ -16,13 +16,13 @@ namespace Brarovo.Front.Api.PayKeeperSbp.Models
         /// <summary>Set once the invoice check has added the paid amount to the order.</summary>
         public bool PaymentAdded { get; set; }
 
-        public OrderToCheck(Guid orderId, long orderNumber, decimal orderResultSum, long pkPymentId, string qrCode, string qrLink, long pkInvoiceId, string pkInvoiceLink)
+        public OrderToCheck(Guid orderId, long orderNumber, decimal orderResultSum, long pkPaymentId, string qrCode, string qrLink, long pkInvoiceId, string pkInvoiceLink)
         {
             OrderId = orderId;
             OrderNumber = orderNumber;
             InvoiceNumber = long.Parse(DateTime.Now.ToString("ddMMyy") + orderNumber);
             OrderResultSum = orderResultSum;
-            PkPaymentId = pkPymentId;
+            PkPaymentId = pkPaymentId;
             QrCode = qrCode;
             QrLink = qrLink;
             PkInvoiceId = pkInvoiceId;
