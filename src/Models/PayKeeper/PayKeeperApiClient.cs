@@ -18,13 +18,13 @@ namespace Brarovo.Front.Api.PayKeeperSbp.Models.PayKeeper
     public partial class PayKeeperApiClient
     {
         private readonly bool _transferCart;
-        private readonly PayKeeperApiService _PayKeeperService;
+        private readonly PayKeeperApiService _payKeeperService;
 
         public PayKeeperApiClient()
         {
             // Connection settings are read once, here. Changes to them after construction do not
             // reach this instance.
-            _PayKeeperService = new PayKeeperApiService(
+            _payKeeperService = new PayKeeperApiService(
                  Settings.Default.PAYKEEPER_LK_URL,
                  Settings.Default.PAYKEEPER_LK_USER,
                  Settings.Default.PAYKEEPER_LK_PASS,
@@ -48,7 +48,7 @@ namespace Brarovo.Front.Api.PayKeeperSbp.Models.PayKeeper
             {
                 // The call blocks until the request completes. Only JSON parse errors are caught
                 // here, so network and HTTP exceptions reach the caller.
-                var response = _PayKeeperService.MakeRequestAsync(HttpMethod.Get, pkInvoiceLink, requestData).GetAwaiter().GetResult();
+                var response = _payKeeperService.MakeRequestAsync(HttpMethod.Get, pkInvoiceLink, requestData).GetAwaiter().GetResult();
 
                 // A response is treated as success only if it is a JSON object containing
                 // payment_id. Any other reply is logged as an error and null is returned.
@@ -79,7 +79,7 @@ namespace Brarovo.Front.Api.PayKeeperSbp.Models.PayKeeper
             string error;
             try
             {
-                var response = _PayKeeperService.MakeRequestAsync(HttpMethod.Get, pkInvoiceLink, requestData).GetAwaiter().GetResult();
+                var response = _payKeeperService.MakeRequestAsync(HttpMethod.Get, pkInvoiceLink, requestData).GetAwaiter().GetResult();
 
                 // Same success rule as GetQrCode, but failure throws instead of returning null.
                 if (response.Type == JTokenType.Object && ((JObject)response).ContainsKey("payment_id")) return JObject.Parse(response.ToString());
@@ -123,10 +123,7 @@ namespace Brarovo.Front.Api.PayKeeperSbp.Models.PayKeeper
             // service_name. The activation methods instead send service_name as plain text and
             // cart as its own field.
             serviceNameObj["service_name"] = $"Оплата заказа #{orderById.Number}";
-            string clientEmail;
-            string clientPhone;
-            string clientId;
-            (clientEmail, clientPhone, clientId) = GetClientInfo(orderById);
+            var (clientEmail, clientPhone, clientId) = GetClientInfo(orderById);
 
             var requestData = new Dictionary<string, object>
             {
@@ -142,7 +139,7 @@ namespace Brarovo.Front.Api.PayKeeperSbp.Models.PayKeeper
             string error;
             try
             {
-                var response = _PayKeeperService.CreateInvoiceAsync(requestData).GetAwaiter().GetResult();
+                var response = _payKeeperService.CreateInvoiceAsync(requestData).GetAwaiter().GetResult();
                
                 // Success is recognised only by the presence of invoice_id in the response object.
                 if (response.Type == JTokenType.Object && ((JObject)response).ContainsKey("invoice_id")) return JObject.Parse(response.ToString());
@@ -159,7 +156,7 @@ namespace Brarovo.Front.Api.PayKeeperSbp.Models.PayKeeper
 
         public bool SendEmail(long invoiceId, out string error)
         {
-            var result = _PayKeeperService.SendInvoiceAsync(invoiceId).GetAwaiter().GetResult();
+            var result = _payKeeperService.SendInvoiceAsync(invoiceId).GetAwaiter().GetResult();
             if (result is JObject resultObject)
             {
                 PluginContext.Log.Info($"Result SendEmail: {resultObject}");
@@ -245,7 +242,6 @@ namespace Brarovo.Front.Api.PayKeeperSbp.Models.PayKeeper
 
         public JObject ActivationActiveTag(IOrder orderById, decimal payAmount, DateTime expiryDate)
         {
-            var serviceNameObj = new Dictionary<string, Object>();
             var cart = "";
             PayKeeperPayment pkObj = new PayKeeperPayment();
             pkObj.SetOrderTotal(payAmount);
@@ -262,10 +258,7 @@ namespace Brarovo.Front.Api.PayKeeperSbp.Models.PayKeeper
 
             var serviceName = $"Оплата заказа #{orderById.Number}";
 
-            string clientEmail;
-            string clientPhone;
-            string clientId;
-            (clientEmail, clientPhone, clientId) = GetClientInfo(orderById);
+            var (clientEmail, clientPhone, clientId) = GetClientInfo(orderById);
 
             var requestData = new Dictionary<string, object>
             {
@@ -282,7 +275,7 @@ namespace Brarovo.Front.Api.PayKeeperSbp.Models.PayKeeper
             string error;
             try
             {
-                var response = _PayKeeperService.ChangeSbpQrActivate(requestData).GetAwaiter().GetResult();
+                var response = _payKeeperService.ChangeSbpQrActivate(requestData).GetAwaiter().GetResult();
                 
                 // The error text prefers the service's "message", then "msg", then the whole
                 // response. This overload throws on failure, while the overload with an out
@@ -307,7 +300,6 @@ namespace Brarovo.Front.Api.PayKeeperSbp.Models.PayKeeper
         
         public JObject ActivationActiveTag(IOrder orderById, decimal payAmount, DateTime expiryDate, out string error)
         {
-            var serviceNameObj = new Dictionary<string, Object>();
             var cart = "";
             PayKeeperPayment pkObj = new PayKeeperPayment();
             pkObj.SetOrderTotal(payAmount);
@@ -322,10 +314,7 @@ namespace Brarovo.Front.Api.PayKeeperSbp.Models.PayKeeper
 
             var serviceName = $"Оплата заказа #{orderById.Number}";
 
-            string clientEmail;
-            string clientPhone;
-            string clientId;
-            (clientEmail, clientPhone, clientId) = GetClientInfo(orderById);
+            var (clientEmail, clientPhone, clientId) = GetClientInfo(orderById);
 
             var requestData = new Dictionary<string, object>
             {
@@ -341,7 +330,7 @@ namespace Brarovo.Front.Api.PayKeeperSbp.Models.PayKeeper
 
             try
             {
-                var response = _PayKeeperService.ChangeSbpQrActivate(requestData).GetAwaiter().GetResult();
+                var response = _payKeeperService.ChangeSbpQrActivate(requestData).GetAwaiter().GetResult();
 
                 // Same request and error precedence as the throwing overload, but failure is
                 // reported through error with a null return.
@@ -376,7 +365,7 @@ namespace Brarovo.Front.Api.PayKeeperSbp.Models.PayKeeper
             string error;
             try
             {
-                var response = _PayKeeperService.ChangeSbpQrDeactivate(requestData).GetAwaiter().GetResult();
+                var response = _payKeeperService.ChangeSbpQrDeactivate(requestData).GetAwaiter().GetResult();
                 
                 // Any object containing "result" counts as success whatever that value is. The
                 // caller must inspect it.
@@ -590,8 +579,8 @@ namespace Brarovo.Front.Api.PayKeeperSbp.Models.PayKeeper
             StorageData.RemoveData(id);
         }
         
-        //метод развернуто писывает объекты в лог
-        private void PrintRNewtonsoft(Object obj)
+        //метод развернуто описывает объекты в лог
+        private void LogObject(Object obj)
         {
             // Ignoring reference loops lets objects with back references be logged instead of
             // throwing during serialization.
@@ -605,7 +594,7 @@ namespace Brarovo.Front.Api.PayKeeperSbp.Models.PayKeeper
         
         private async Task<Invoices> GetInvoiceStatus(long invoiceId)
         {
-            var response = await _PayKeeperService.InfoInvoiceById(invoiceId);
+            var response = await _payKeeperService.InfoInvoiceById(invoiceId);
 
             // A missing "id" is reported as NullReferenceException. Callers that read Result
             // receive it inside an AggregateException.
@@ -619,7 +608,7 @@ namespace Brarovo.Front.Api.PayKeeperSbp.Models.PayKeeper
 
         private async Task<Payments> GetPaymentStatus(long paymentId)
         {
-            var response = await _PayKeeperService.InfoPaymentsById(paymentId);
+            var response = await _payKeeperService.InfoPaymentsById(paymentId);
             if (response.Type != JTokenType.Object || !((JObject)response).ContainsKey("id"))
             {
                 throw new NullReferenceException($"Try get Payment status error: {response}");
@@ -632,13 +621,13 @@ namespace Brarovo.Front.Api.PayKeeperSbp.Models.PayKeeper
         /// Статус платежа: null с текстом ошибки, если ответ не объект с "id"
         /// </summary>
         public PaymentStateResponse GetPaymentStatus(long paymentId, out string error)
-            => ReadState<PaymentStateResponse>(_PayKeeperService.InfoPaymentsById(paymentId).GetAwaiter().GetResult(), "Payment", out error);
+            => ReadState<PaymentStateResponse>(_payKeeperService.InfoPaymentsById(paymentId).GetAwaiter().GetResult(), "Payment", out error);
 
         /// <summary>
         /// Статус счёта: null с текстом ошибки, если ответ не объект с "id"
         /// </summary>
         public InvoiceStateResponse GetInvoiceStatus(long invoiceId, out string error)
-            => ReadState<InvoiceStateResponse>(_PayKeeperService.InfoInvoiceById(invoiceId).GetAwaiter().GetResult(), "Invoice", out error);
+            => ReadState<InvoiceStateResponse>(_payKeeperService.InfoInvoiceById(invoiceId).GetAwaiter().GetResult(), "Invoice", out error);
 
         private static T ReadState<T>(JToken response, string what, out string error) where T : class
         {
@@ -665,7 +654,7 @@ namespace Brarovo.Front.Api.PayKeeperSbp.Models.PayKeeper
                 { "sum", orderResultSum }
             };
 
-            var response = await _PayKeeperService.ReversePaymentAsync(requestObj);
+            var response = await _payKeeperService.ReversePaymentAsync(requestObj);
             // A response that is not a JSON object comes back as null.
             return response as JObject;
         }

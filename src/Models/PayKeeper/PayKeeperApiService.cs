@@ -19,7 +19,7 @@ namespace Brarovo.Front.Api.PayKeeperSbp.Models.PayKeeper
         private readonly string _username;
         private readonly string _password;
         private readonly string _serviceId;
-        private readonly string _imsUrl; // Новое поле для IMS URL
+        private readonly string _imsUrl;
 
         public PayKeeperApiService(string baseUrl, string username, string password, string serviceId = null, string imsUrl = null)
         {
@@ -131,7 +131,7 @@ namespace Brarovo.Front.Api.PayKeeperSbp.Models.PayKeeper
             }
         }
 
-        // Новый метод для IMS API
+        // Запрос к IMS API
         public async Task<JToken> MakeImsRequestAsync(HttpMethod method, string endpoint, object data = null)
         {
             PluginContext.Log.Info($"Making IMS request: {method} {endpoint}");
@@ -388,13 +388,13 @@ namespace Brarovo.Front.Api.PayKeeperSbp.Models.PayKeeper
 
         public async Task<JToken> ChangeSbpQrActivate(Dictionary<string, object> paymentData)
         {
-            // Метод отправляет запрос на активацию вверх СБП
+            // Метод отправляет запрос на активацию метки СБП
             return await MakeRequestAsync(HttpMethod.Post, "/change/sbpqr/activate/", paymentData);
         }
 
         public async Task<JToken> ChangeSbpQrDeactivate(Dictionary<string, object> paymentData)
         {
-            // Метод отправляет запрос на деактивацию вверх СБП
+            // Метод отправляет запрос на деактивацию метки СБП
             return await MakeRequestAsync(HttpMethod.Post, "/change/sbpqr/deactivate/", paymentData);
         }
 

@@ -21,7 +21,7 @@ namespace Brarovo.Front.Api.PayKeeperSbp.Models.Transport.DTOs
         public static readonly Guid OrganizationId = Settings.Default.transportOrganisationId;
         
         private string _token;
-        private readonly HttpClient webClient;
+        private readonly HttpClient _httpClient;
         #endregion
 
 
@@ -29,7 +29,7 @@ namespace Brarovo.Front.Api.PayKeeperSbp.Models.Transport.DTOs
 
         public TransportApiClient()
         {
-            webClient = new HttpClient()
+            _httpClient = new HttpClient()
             {
                 BaseAddress = new Uri(Settings.Default.transportApiUrl)
             };
@@ -51,8 +51,8 @@ namespace Brarovo.Front.Api.PayKeeperSbp.Models.Transport.DTOs
             var content = new StringContent(requestObjectString, Encoding.UTF8, "application/json");
 
             if (!url.Contains("access_token"))
-                webClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", _token);
-            var response = await webClient.PostAsync(url, content);
+                _httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", _token);
+            var response = await _httpClient.PostAsync(url, content);
             if (!url.Contains("access_token"))
                 PluginContext.Log.Info(requestObjectString);
             var stringResponse = await response.Content.ReadAsStringAsync();
