@@ -126,10 +126,10 @@ namespace Brarovo.Front.Api.PayKeeperSbp
                                 PluginContext.Log.Info("GetSbpPaymentUrl");
                                 Stopwatch s = new Stopwatch();
                                 s.Start();
-                                Guid orderIdpaid = context.Item1;
+                                Guid orderId = context.Item1;
                                 // An already PAID record wins, so a paid order keeps returning its
                                 // original link.
-                                PayKeeperData dpaid = StorageData.GetData(context.Item1, OrderStatusEnum.PAID);
+                                PayKeeperData dpaid = StorageData.GetData(orderId, OrderStatusEnum.PAID);
                                 if (dpaid != null)
                                     return dpaid.response?.qr_link;
                                 // Polls for up to 3 seconds at 100 ms intervals, waiting for a NEW
@@ -137,7 +137,7 @@ namespace Brarovo.Front.Api.PayKeeperSbp
                                 // FOUND".
                                 while (s.Elapsed < TimeSpan.FromSeconds(3))
                                 {
-                                    PayKeeperData d = StorageData.GetData(orderIdpaid, OrderStatusEnum.NEW);
+                                    PayKeeperData d = StorageData.GetData(orderId, OrderStatusEnum.NEW);
                                     if (d == null)
                                     {
                                         Thread.Sleep(100);
@@ -166,14 +166,14 @@ namespace Brarovo.Front.Api.PayKeeperSbp
                             context =>
                             {
                                 PluginContext.Log.Info("SmartGetSbpPaymentUrl");
-                                Guid orderIdpaid = context.Item1;
-                                PayKeeperData dpaid = StorageData.GetData(orderIdpaid, OrderStatusEnum.PAID);
+                                Guid orderId = context.Item1;
+                                PayKeeperData dpaid = StorageData.GetData(orderId, OrderStatusEnum.PAID);
                                 if (dpaid != null)
                                     return dpaid.response?.qr_link;
                                 // Unlike GetSbpPaymentUrl, this creates the invoice synchronously,
                                 // then reads the NEW record.
-                                BillCheque(orderIdpaid);
-                                PayKeeperData d = StorageData.GetData(orderIdpaid, OrderStatusEnum.NEW);
+                                BillCheque(orderId);
+                                PayKeeperData d = StorageData.GetData(orderId, OrderStatusEnum.NEW);
                                 if (d == null)
                                     throw new Exception("NOT FOUND");
                                 return d.response?.qr_link;
@@ -368,8 +368,8 @@ QR-код на оплату не будет сгенерирован", PluginNam
                         // subtracted. Example: 1000 with a forced payment of 200 and a cash
                         // payment of 300 gives 800, or 500 without RemovePrepays.
                         decimal sum = order.ResultSum - (RemovePrepays ? order.Payments.Where(x => ForcedPaymentTypesIds.Contains(x.Type.Id)).Sum(x => x.Sum) : order.Payments.Sum(x => x.Sum));
-                        string QrCode = "";
-                        string QrLink = "";
+                        string qrCode = "";
+                        string qrLink = "";
                         long pkPaymentId = 0;
                         long pkInvoiceId = 0;
                         string pkInvoiceLink = "";
@@ -392,12 +392,12 @@ QR-код на оплату не будет сгенерирован", PluginNam
                             };
                             JObject responseCreateQrCode = PayKeeperClient.CreateQrCode(pkInvoiceLink, requestParams);
                             pkPaymentId = (long)responseCreateQrCode["payment_id"];
-                            QrCode = responseCreateQrCode["qr_code"]?.ToString();
-                            QrLink = responseCreateQrCode["qr_link"]?.ToString();
+                            qrCode = responseCreateQrCode["qr_code"]?.ToString();
+                            qrLink = responseCreateQrCode["qr_link"]?.ToString();
                         }
                         if (orderToCheck == null)
                         {
-                            orderToCheck = new OrderToCheck(order.Id, order.Number, sum, pkPaymentId, QrCode, QrLink, pkInvoiceId, pkInvoiceLink);
+                            orderToCheck = new OrderToCheck(order.Id, order.Number, sum, pkPaymentId, qrCode, qrLink, pkInvoiceId, pkInvoiceLink);
 
                         }
                         else
@@ -409,27 +409,27 @@ QR-код на оплату не будет сгенерирован", PluginNam
                             {
                                 PluginContext.Log.Info($"For order {orderToCheck.OrderNumber}(order sum:{orderToCheck.OrderResultSum}) order sum is changed to {sum}, change invoice number({orderToCheck.InvoiceNumber}).");
                                 orderToCheck.OrderResultSum = sum;
-                                string substr = "5500";
-                                string substrnew = orderToCheck.InvoiceNumber.ToString();
+                                string prefix = "5500";
+                                string number = orderToCheck.InvoiceNumber.ToString();
                                 // Substring(0, 2) throws on a number with fewer than two digits.
                                 // Substring(0, 4) throws on a number with fewer than four digits.
                                 // The outer catch only logs these, and no QR is returned.
-                                if (substrnew.Substring(0, 2) == "55")
+                                if (number.Substring(0, 2) == "55")
                                 {
-                                    substr = (Int32.Parse(substrnew.Substring(0, 4)) + 1).ToString();
-                                    substrnew = substrnew.Substring(4);
+                                    prefix = (Int32.Parse(number.Substring(0, 4)) + 1).ToString();
+                                    number = number.Substring(4);
                                 }
                                 // Bumps a "55NN" prefix by one and keeps the tail, so a changed
                                 // sum gets a new invoice number. Example: 55001234 becomes
                                 // 55011234. A number without the "55" prefix gets "5500" in front:
                                 // 1234 becomes 55001234.
-                                orderToCheck.InvoiceNumber = Int64.Parse(substr + substrnew);
+                                orderToCheck.InvoiceNumber = Int64.Parse(prefix + number);
                                 PluginContext.Log.Info($"For order {orderToCheck.OrderNumber} changed invoice number to {orderToCheck.InvoiceNumber}.");
                             }
                             orderToCheck.OrderId = order.Id;
                             orderToCheck.PkPaymentId = pkPaymentId;
-                            orderToCheck.QrCode = QrCode;
-                            orderToCheck.QrLink = QrLink;
+                            orderToCheck.QrCode = qrCode;
+                            orderToCheck.QrLink = qrLink;
                             orderToCheck.PkInvoiceId = pkInvoiceId;
                             orderToCheck.PkInvoiceLink = pkInvoiceLink;
                         }
@@ -647,25 +647,25 @@ QR-код на оплату не будет сгенерирован", PluginNam
         }
         private void TaskScheduler_UnobservedTaskException(object sender, UnobservedTaskExceptionEventArgs e)
         {
-            var args = e.Exception;
-            PluginContext.Log.Error("Unobserved exception in task scheduler", args);
-            var rs = PluginContext.Operations.GetHostRestaurant();
+            var exception = e.Exception;
+            PluginContext.Log.Error("Unobserved exception in task scheduler", exception);
+            var restaurant = PluginContext.Operations.GetHostRestaurant();
             var terminalsGroup = PluginContext.Operations.GetHostTerminalsGroup();
-            args.Data.Add("CompanyName", rs.CompanyName);
-            args.Data.Add("TerminalsGroupName", terminalsGroup.Name);
-            args.Data.Add("TerminalsGroupID", terminalsGroup.Id);
-            args.Data.Add("ExceptionType", "TaskScheduler_UnobservedTaskException");
+            exception.Data.Add("CompanyName", restaurant.CompanyName);
+            exception.Data.Add("TerminalsGroupName", terminalsGroup.Name);
+            exception.Data.Add("TerminalsGroupID", terminalsGroup.Id);
+            exception.Data.Add("ExceptionType", "TaskScheduler_UnobservedTaskException");
         }
         private void CurrentDomain_UnhandledException(object sender, UnhandledExceptionEventArgs e)
         {
-            var args = (Exception)e.ExceptionObject;
-            PluginContext.Log.Error("Unhandled exception in app domain", args);
-            var rs = PluginContext.Operations.GetHostRestaurant();
+            var exception = (Exception)e.ExceptionObject;
+            PluginContext.Log.Error("Unhandled exception in app domain", exception);
+            var restaurant = PluginContext.Operations.GetHostRestaurant();
             var terminalsGroup = PluginContext.Operations.GetHostTerminalsGroup();
-            args.Data.Add("CompanyName", rs.CompanyName);
-            args.Data.Add("TerminalsGroupName", terminalsGroup.Name);
-            args.Data.Add("TerminalsGroupID", terminalsGroup.Id);
-            args.Data.Add("ExceptionType", "CurrentDomain_UnhandledException");
+            exception.Data.Add("CompanyName", restaurant.CompanyName);
+            exception.Data.Add("TerminalsGroupName", terminalsGroup.Name);
+            exception.Data.Add("TerminalsGroupID", terminalsGroup.Id);
+            exception.Data.Add("ExceptionType", "CurrentDomain_UnhandledException");
         }
         public static IScreen CurrentScreen { get; set; }
         public void OnNext(IScreen value) => CurrentScreen = value;
@@ -749,30 +749,30 @@ QR-код на оплату не будет сгенерирован", PluginNam
                         { "pstype", "sbp_default" },
                         { "returnFormat", "json" }
                     };
-                    var r = PayKeeperClient.GetQrCode(url, initialProperties, out var message);
+                    var qrResponse = PayKeeperClient.GetQrCode(url, initialProperties, out var message);
                     // A non-empty message from GetQrCode aborts without storing anything, even if
-                    // r is set.
+                    // a QR came back.
                     if (!string.IsNullOrEmpty(message)) return null;
-                    if (r != null)
+                    if (qrResponse != null)
                     {
-                        StorageData.AddData(new PayKeeperData { orderId = orderId, response = r, sum = sum });
+                        StorageData.AddData(new PayKeeperData { orderId = orderId, response = qrResponse, sum = sum });
                         StorageData.Save();
                         // Re-reads the record through StorageData so the flag is set on the stored
                         // instance rather than on the local object.
-                        PayKeeperData d2 = StorageData.GetData(orderId);
+                        PayKeeperData storedData = StorageData.GetData(orderId);
                         // The on-screen QR is skipped for delivery orders and when the cart is
                         // sent for fiscal data (_useFz54).
                         if (!_useFz54 && !(order is IDeliveryOrder))
-                            Helper.Show(r.qr_link, sum);
+                            Helper.Show(qrResponse.qr_link, sum);
                         // The printed flag stops a second print for the same stored record. It is
                         // only set after the in-memory lookup, and it is not saved here.
-                        if (d2.printed)
+                        if (storedData.printed)
                             return null;
-                        d2.printed = true;
-                        var qr = CreateXElementQR(r.qr_link);
+                        storedData.printed = true;
+                        var qr = CreateXElementQR(qrResponse.qr_link);
                         if (Settings.Default.printOnPrecheque)
                         {
-                            PluginContext.Log.Info("Printing on precheque" + r.qr_link);
+                            PluginContext.Log.Info("Printing on precheque" + qrResponse.qr_link);
                             var extensions = new ChequeExtensions();
                             switch (_qrLocation)
                             {
@@ -1095,36 +1095,35 @@ QR-код на оплату не будет сгенерирован", PluginNam
                     ActiveTagTimerManager.StopAllTimers();
                 }
    
-                long invoiceId = 0;
                 // The tag payment expires 5 minutes from now in local time.
                 JObject response = PayKeeperClient.ActivationActiveTag(order, sum, DateTime.Now.AddMinutes(5));
-                invoiceId = (long)response["payment_id"];
+                long paymentId = (long)response["payment_id"];
 
                 // Для фоновой проверки
-                bool _cancelPaymentProcess = true;
-                string _resultPaymentProcess = $"Получение оплаты по метке для заказа {order.Number} остановлено!";
+                bool cancelPaymentProcess = true;
+                string resultPaymentProcess = $"Получение оплаты по метке для заказа {order.Number} остановлено!";
 
                 // Запуск проверки
                 ActiveTagTimerManager.StartPaymentCheck(
                     order.Id,
-                    invoiceId,
+                    paymentId,
                     os,
                     vm,
                     (orderId, vmCallback) =>
                     {
-                        _cancelPaymentProcess = false;
-                        _resultPaymentProcess = $"Оплата по метке для заказа {order.Number} успешно получена!";
+                        cancelPaymentProcess = false;
+                        resultPaymentProcess = $"Оплата по метке для заказа {order.Number} успешно получена!";
                         PluginContext.Log.Info($"Payment received for order {orderId}");
-                        PluginContext.Operations.AddNotificationMessage(_resultPaymentProcess, PluginName);
-                        vmCallback.ShowOkPopup("Оплата получена", _resultPaymentProcess);
+                        PluginContext.Operations.AddNotificationMessage(resultPaymentProcess, PluginName);
+                        vmCallback.ShowOkPopup("Оплата получена", resultPaymentProcess);
                     },
                     (orderId, vmCallback, errorMessage) =>
                     {
-                        _cancelPaymentProcess = false;
-                        _resultPaymentProcess = $"Оплату по метке для заказа {order.Number} проверить не удалось: {errorMessage}";
+                        cancelPaymentProcess = false;
+                        resultPaymentProcess = $"Оплату по метке для заказа {order.Number} проверить не удалось: {errorMessage}";
                         PluginContext.Log.Error($"Payment verification error for order {orderId}: {errorMessage}");
-                        PluginContext.Operations.AddErrorMessage(_resultPaymentProcess, PluginName);
-                        vmCallback.ShowOkPopup("Ошибка проверки оплаты", _resultPaymentProcess);
+                        PluginContext.Operations.AddErrorMessage(resultPaymentProcess, PluginName);
+                        vmCallback.ShowOkPopup("Ошибка проверки оплаты", resultPaymentProcess);
                     }
                 );
                 vm.ChangeProgressBarMessage("Метка активна");
@@ -1132,7 +1131,7 @@ QR-код на оплату не будет сгенерирован", PluginNam
                 // and deactivates the tag.
                 bool wait_popup = vm.ShowOkCancelPopup(
                     title: "Метка активна",
-                    message: $"Можно сканировать метку для оплаты платежа {invoiceId}. Не закрывайте окно, пока не появится уведомление об успешной оплате!\n" +
+                    message: $"Можно сканировать метку для оплаты платежа {paymentId}. Не закрывайте окно, пока не появится уведомление об успешной оплате!\n" +
                              "Нажмите кнопку Закрыть, если уведомление об успешной оплате уже получено. Метка будет деактивирована.\n" +
                              "Нажмите кнопку Отменить, если желаете отменить ожидание оплаты. Метка будет деактивирована.",
                     buttonOkText: "Закрыть",
@@ -1142,10 +1141,10 @@ QR-код на оплату не будет сгенерирован", PluginNam
                 ActiveTagTimerManager.StopAllTimers();
                 JObject resp_deactivation = PayKeeperClient.DeactivationActiveTag(order);
                 var deactivation_result = (string)resp_deactivation["result"];
-                if (deactivation_result == "success" && _cancelPaymentProcess == true)
+                if (deactivation_result == "success" && cancelPaymentProcess == true)
                 {
                     PluginContext.Log.Info($"Payment processing by tag for order {order.Number} has been stopped!");
-                    vm.ShowOkPopup("Деактивация метки", $"Метка деактивирована. {_resultPaymentProcess}");
+                    vm.ShowOkPopup("Деактивация метки", $"Метка деактивирована. {resultPaymentProcess}");
                 }
             }
             catch (Exception ex)
@@ -1177,7 +1176,7 @@ QR-код на оплату не будет сгенерирован", PluginNam
             (IDeliveryOrder Order,
             IOperationService OperationService,
             IViewManager ViewManager,
-            (Guid PointId, string PointName, bool IsInVirtualKeyboardZone, string Anchor) Null) tuple)
+            (Guid PointId, string PointName, bool IsInVirtualKeyboardZone, string Anchor) Point) tuple)
         {
             ShowActionDialogWithDescriptions(tuple.Order, tuple.OperationService, tuple.ViewManager);
         }
@@ -1190,7 +1189,7 @@ QR-код на оплату не будет сгенерирован", PluginNam
             (IOrder Order,
             IOperationService OperationService,
             IViewManager ViewManager,
-            (Guid PointId, string PointName, bool IsInVirtualKeyboardZone, string Anchor) Null) tuple)
+            (Guid PointId, string PointName, bool IsInVirtualKeyboardZone, string Anchor) Point) tuple)
         {
             ShowActionDialogWithDescriptions(tuple.Order, tuple.OperationService, tuple.ViewManager);
         }
@@ -1269,8 +1268,7 @@ QR-код на оплату не будет сгенерирован", PluginNam
             {
                 // _paymentProcessor is set only on the main terminal; elsewhere the plug-in's own
                 // name is the same payment system key.
-                var r = PluginContext.Operations.GetActivePaymentTypes(_paymentProcessor?.PaymentSystemKey ?? PluginName);
-                return r?.FirstOrDefault();
+                return PluginContext.Operations.GetActivePaymentTypes(_paymentProcessor?.PaymentSystemKey ?? PluginName)?.FirstOrDefault();
             }
         }
         public static void SetType(
