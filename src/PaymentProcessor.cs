@@ -360,7 +360,7 @@ namespace Brarovo.Front.Api.PayKeeperSbp
                 {
                     bool restart = false;
                     PluginContext.Log.Info(string.Format("Pay order={0}, sum={1}, transactionId={2}", order.Number, sum, transactionId));
-                    long invoice_id = 0;
+                    long payment_id = 0;
                     PaymentStateResponse response = null;
 
                     Cancel = false;
@@ -371,7 +371,7 @@ namespace Brarovo.Front.Api.PayKeeperSbp
                     {
                         throw new PaymentActionFailedException("Ошибка активации: " + (error ?? "Неизвестная ошибка"), false);
                     }
-                    invoice_id = (long)activation["payment_id"];
+                    payment_id = (long)activation["payment_id"];
 
                     Application.Current.Dispatcher.Invoke(() =>
                     {
@@ -395,7 +395,7 @@ namespace Brarovo.Front.Api.PayKeeperSbp
                             Thread.Sleep(1000);
                             if (watch.IsRunning && watch.Elapsed < Settings.Default.qrTimeout)
                             {
-                                response = PayKeeperClient.GetPaymentStatus(invoice_id, out error);
+                                response = PayKeeperClient.GetPaymentStatus(payment_id, out error);
                                 if (!string.IsNullOrEmpty(error))
                                     Application.Current.Dispatcher.Invoke(() =>
                                     {
@@ -463,7 +463,7 @@ namespace Brarovo.Front.Api.PayKeeperSbp
                         {
                             throw new PaymentActionFailedException("Ошибка активации при повторе: " + (error ?? "Неизвестная ошибка"), false);
                         }
-                        invoice_id = (long)activation["payment_id"];
+                        payment_id = (long)activation["payment_id"];
 
                         watch.Restart();
 

@@ -156,10 +156,9 @@ namespace Brarovo.Front.Api.PayKeeperSbp.Models
                                         break;
                                     }
                                     decimal sum = invoice.Amount;
-                                    var payments = currentOrder.Payments;
                                     // Payments whose types are not in the forced list. These are
                                     // the ones that may be replaced by the PayKeeper amount.
-                                    var extPayment = currentOrder.Payments?.Where(x => !PayKeeperSbpPlugin.ForcedPaymentTypesIds.Contains(x.Type.Id)).ToList();
+                                    var extPayments = currentOrder.Payments?.Where(x => !PayKeeperSbpPlugin.ForcedPaymentTypesIds.Contains(x.Type.Id)).ToList();
 
                                     // The invoice amount is added once: an order that stays tracked
                                     // (a courier order not yet on its way) keeps its payments on
@@ -170,10 +169,10 @@ namespace Brarovo.Front.Api.PayKeeperSbp.Models
                                     {
                                         PluginContext.Log.Info($"Payment of invoice {invoice.InvoiceId} is already added");
                                     }
-                                    else if (extPayment != null && extPayment.Count > 0 && PayKeeperSbpPlugin.RemovePrepays)
+                                    else if (extPayments != null && extPayments.Count > 0 && PayKeeperSbpPlugin.RemovePrepays)
                                     {
-                                        PluginContext.Log.Info($"Deleting order payments ({extPayment.Count})");
-                                        foreach (var payment in extPayment)
+                                        PluginContext.Log.Info($"Deleting order payments ({extPayments.Count})");
+                                        foreach (var payment in extPayments)
                                         {
                                             try
                                             {
@@ -227,7 +226,7 @@ namespace Brarovo.Front.Api.PayKeeperSbp.Models
                                         }
                                         else
                                         {
-                                            extPaymentItem = extPayment?.FirstOrDefault(p => p.Type.Id == PayKeeperSbpPlugin.PayKeeperPaymentType.Id);
+                                            extPaymentItem = extPayments?.FirstOrDefault(p => p.Type.Id == PayKeeperSbpPlugin.PayKeeperPaymentType.Id);
                                         }
                                         if (extPaymentItem != null)
                                         {
@@ -300,8 +299,7 @@ namespace Brarovo.Front.Api.PayKeeperSbp.Models
                                                 {
                                                     // Storage holds the PAID marker only while PayOrder
                                                     // runs and is cleared even if PayOrder throws.
-                                                    PayKeeperData pkd = new PayKeeperData() { orderId = orderGuid, status = OrderStatusEnum.PAID, sum = sum };
-                                                    StorageData.AddData(pkd);
+                                                    StorageData.AddData(new PayKeeperData { orderId = orderGuid, status = OrderStatusEnum.PAID, sum = sum });
                                                     try
                                                     {
                                                         PluginContext.Operations.PayOrder(currentOrder, false, _credentials);
@@ -346,8 +344,8 @@ namespace Brarovo.Front.Api.PayKeeperSbp.Models
                                     {
                                         //Закрытие заказа
                                         PluginContext.Log.Info("Closing order by apiTransport.");
-                                        Response restr = _transportApiClient.CloseDeliveryOrderByID((currentOrder as IDeliveryOrder).DeliveryId);
-                                        if (restr != null)
+                                        Response closeResponse = _transportApiClient.CloseDeliveryOrderByID((currentOrder as IDeliveryOrder).DeliveryId);
+                                        if (closeResponse != null)
                                         {
                                             int countResult = 0;
                                             // Polls the close operation up to 10 times, about 1 s
@@ -357,7 +355,7 @@ namespace Brarovo.Front.Api.PayKeeperSbp.Models
                                             do
                                             {
                                                 countResult++;
-                                                var result = _transportApiClient.CheckOrdersStatus(restr.CorrelationId);
+                                                var result = _transportApiClient.CheckOrdersStatus(closeResponse.CorrelationId);
                                                 if (result == null)
                                                 {
                                                     PluginContext.Log.Warn($"Не удалось закрыть заказ - сервер не вернул статус");

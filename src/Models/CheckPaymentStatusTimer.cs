@@ -115,17 +115,17 @@ namespace Brarovo.Front.Api.PayKeeperSbp.Models
                     return;
                 }
 
-                var payments = checkResult.First();
-                PluginContext.Log.Info($"Order {_orderId}, payment {_paymentId} status: {payments.State}");
+                var payment = checkResult.First();
+                PluginContext.Log.Info($"Order {_orderId}, payment {_paymentId} status: {payment.State}");
 
                 // Any state not listed here is ignored, and polling continues.
-                switch (payments.State)
+                switch (payment.State)
                 {
                     case "paid":
                     case "obtained":
                     case "success":
                     case "stuck":
-                        ProcessSuccessfulPayment(payments);
+                        ProcessSuccessfulPayment(payment);
                         break;
                         
                     case "failed":
@@ -134,7 +134,7 @@ namespace Brarovo.Front.Api.PayKeeperSbp.Models
                     case "refunded":
                     case "refunding":
                     case "partially_refunded":
-                        ProcessFailedPayment(payments);
+                        ProcessFailedPayment(payment);
                         break;
                     
                     case "created":

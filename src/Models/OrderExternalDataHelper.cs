@@ -127,11 +127,11 @@ namespace Brarovo.Front.Api.PayKeeperSbp.Models
                 retry = false;
                 try
                 {
-                    var orderTo = PluginContext.Operations.GetOrderById(orderId);
+                    var order = PluginContext.Operations.GetOrderById(orderId);
 
-                    PluginContext.Operations.DeleteOrderExternalData("PayKeeperSbp", orderTo, _credentials);
+                    PluginContext.Operations.DeleteOrderExternalData("PayKeeperSbp", order, _credentials);
 
-                    PluginContext.Log.Info($"Данные PayKeeper для заказа {orderTo.Number} ({orderTo.Id}) успешно удалены");
+                    PluginContext.Log.Info($"Данные PayKeeper для заказа {order.Number} ({order.Id}) успешно удалены");
         
                     break;
                 }
