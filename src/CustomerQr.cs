@@ -33,9 +33,9 @@ namespace Brarovo.Front.Api.PayKeeperSbp
                 var url = Settings.Default.customerQrUrl + "/api/qr/show";
 
                 // UTF-8 keeps non-ASCII text such as qrTextBefore intact in the JSON body.
-                var httpWebRequest = new WebClient { Encoding = Encoding.UTF8 };
-                httpWebRequest.Headers.Add("Content-Type", "application/json");
-                httpWebRequest.UploadString(url, str);
+                var webClient = new WebClient { Encoding = Encoding.UTF8 };
+                webClient.Headers.Add("Content-Type", "application/json");
+                webClient.UploadString(url, str);
             }
             catch (Exception er)
             {
@@ -59,9 +59,9 @@ namespace Brarovo.Front.Api.PayKeeperSbp
                 PluginContext.Log.Info(str);
                 var url = Settings.Default.customerQrUrl + "/api/qr/hide";
 
-                var httpWebRequest = new WebClient();
-                httpWebRequest.Headers.Add("Content-Type", "application/json");
-                httpWebRequest.UploadString(url, str);
+                var webClient = new WebClient();
+                webClient.Headers.Add("Content-Type", "application/json");
+                webClient.UploadString(url, str);
             }
             catch (Exception er)
             {

@@ -20,7 +20,7 @@ namespace Brarovo.Front.Api.PayKeeperSbp
             sp.BaudRate = 2400;
             sp.Open();
             // This reader loop logs every line the display sends and never ends.
-            var a = Task.Run(async () =>
+            Task.Run(async () =>
             {
                 while (true)
                     PluginContext.Log.Info("Com read: " + sp.ReadLine());

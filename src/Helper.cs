@@ -83,10 +83,10 @@ namespace Brarovo.Front.Api.PayKeeperSbp
                             global::QRCoder.QRCodeGenerator.EciMode.Default,
                             -1
                         ))
-                    using (var qrGenerator = new global::QRCoder.QRCode(qrData))
+                    using (var qrCode = new global::QRCoder.QRCode(qrData))
                     // 20 pixels per module, with a 4-module quiet zone on each side. For example,
                     // a version 4 code (33 modules) gives (33+8)*20 = 820 pixels square.
-                    using (var img = qrGenerator.GetGraphic(20))
+                    using (var img = qrCode.GetGraphic(20))
                     using (var ms = new System.IO.MemoryStream())
                     {
                         // GIF here must match the "data:image/gif" prefix in CustomerQr.Show.

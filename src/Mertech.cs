@@ -89,7 +89,7 @@ namespace Brarovo.Front.Api.PayKeeperSbp
                     (byte) 'C',
                     (byte) 'L',
                     (byte) 'S',
-                    (byte) 0x03
+                    0x03
                 });
             }
             catch (Exception er)

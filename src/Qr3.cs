@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.IO.Ports;
 using System.Text;
 using System.Threading.Tasks;
@@ -58,11 +57,9 @@ namespace Brarovo.Front.Api.PayKeeperSbp
         {
             try
             {
-                List<byte> command = new List<byte>();
                 // The QR text is sent as it is, after the [QR] tag. A CR or LF inside it would end
                 // the command early.
-                command.AddRange(Encoding.UTF8.GetBytes("[QR]" + qr + "\r\n"));
-                Send(command.ToArray());
+                Send(Encoding.UTF8.GetBytes("[QR]" + qr + "\r\n"));
             }
             catch (System.Exception e)
             {
@@ -76,9 +73,7 @@ namespace Brarovo.Front.Api.PayKeeperSbp
         {
             try
             {
-                List<byte> command = new List<byte>();
-                command.AddRange(Encoding.UTF8.GetBytes("[V]\r\n"));
-                Send(command.ToArray());
+                Send(Encoding.UTF8.GetBytes("[V]\r\n"));
             }
             catch (System.Exception e)
             {
@@ -90,9 +85,7 @@ namespace Brarovo.Front.Api.PayKeeperSbp
         {
             try
             {
-                List<byte> command = new List<byte>();
-                command.AddRange(Encoding.UTF8.GetBytes("[CQ]\r\n"));
-                Send(command.ToArray());
+                Send(Encoding.UTF8.GetBytes("[CQ]\r\n"));
             }
             catch (System.Exception e)
             {
@@ -105,9 +98,7 @@ namespace Brarovo.Front.Api.PayKeeperSbp
         {
             try
             {
-                List<byte> command = new List<byte>();
-                command.AddRange(Encoding.UTF8.GetBytes("[OFF]\r\n"));
-                Send(command.ToArray());
+                Send(Encoding.UTF8.GetBytes("[OFF]\r\n"));
             }
             catch (System.Exception e)
             {
