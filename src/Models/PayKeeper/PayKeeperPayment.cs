@@ -5,7 +5,6 @@ using System.Net;
 using Newtonsoft.Json;
 using System.Linq;
 using Brarovo.Front.Api.PayKeeperSbp.Models.PayKeeper.DTOs;
-using System.IO.IsolatedStorage;
 namespace Brarovo.Front.Api.PayKeeperSbp.Models.PayKeeper
 {
     /// <summary>
